@@ -6,13 +6,14 @@ namespace GameLauncher.Constants;
 
 public static class NetworkConstants
 {
-    public const string BaseUpdateUrl = "https://updates.example/DE/CFupdates20/";
-
     /// <summary>
-    /// Repeats the base address with the update.dat name appended, so a change to the base has to
-    /// be made in both places.
+    /// The one update server address; the environment variable LAUNCHER_UPDATE_URL replaces it,
+    /// e.g. http://127.0.0.1:8000/ for the local stand-in server from stubs/.
     /// </summary>
-    public const string UpdateUrl = "https://updates.example/DE/CFupdates20/update.dat";
+    public static readonly string BaseUpdateUrl =
+        Environment.GetEnvironmentVariable("LAUNCHER_UPDATE_URL") ?? "https://updates.example/DE/CFupdates20/";
+
+    public static readonly string UpdateUrl = BaseUpdateUrl.TrimEnd('/') + "/update.dat";
 
     public const int MaxConcurrentDownloads = 6;
 

@@ -23,4 +23,8 @@ public class AccountImportResult
     /// Total count of accounts parsed from the import file.
     /// </summary>
     public int TotalParsed { get; set; }
+
+    public int NewCount => NewAccounts.Count;
+
+    public int DuplicateCount => DuplicateAccounts.Count;
 }

@@ -4,13 +4,20 @@
  */
 using System;
 using System.Linq;
+using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace GameLauncher.Models;
 
-public sealed class FreelancerAccount
+public sealed class FreelancerAccount : ObservableObject
 {
     public Guid Id { get; set; } = Guid.NewGuid();
-    public string DisplayName { get; set; } = "Unnamed";
+    private string _displayName = "Unnamed";
+    private bool _isActive;
+    private DateTime? _lastUsedAtUtc;
+
+    public string DisplayName { get => _displayName; set => SetProperty(ref _displayName, value); }
+    public bool IsActive { get => _isActive; set => SetProperty(ref _isActive, value); }
+    public DateTime? LastUsedAtUtc { get => _lastUsedAtUtc; set => SetProperty(ref _lastUsedAtUtc, value); }
     public string MpAccountName { get; set; } = string.Empty;
     public string MpAccountNameSig { get; set; } = string.Empty;
     public string? InstallKey { get; set; }

@@ -31,4 +31,24 @@ public class LauncherSettings
     /// enabled.
     /// </summary>
     public string? MpidBackupTargetPath { get; set; } = null;
+    public string IniPath { get; init; } = string.Empty;
+    public int OpenSP { get; set; }
+    public int ActiveShader { get; set; }
+    public int WindowMode { get; set; }
+    public int ActiveParticleColor { get; set; }
+    public int ActiveMouseCursor { get; set; }
+    public int ActiveHudOption { get; set; } = -1;
+    public int AdjDesktopRes { get; set; } = 1;
+    public int UseLowRes { get; set; }
+    public int Version { get; set; }
+    public double UiScale { get; set; } = 1.0;
+    public double VolumeLevel { get; set; } = 0.035;
+    public int MusicEnabled { get; set; } = 1;
+    public int? AspectRatio { get; set; }
+    public List<string> ShaderNames { get; } = [];
+    public List<string> AspectRatioOptions { get; } = [];
+    public List<OptionItem> ParticleColorOptions { get; } = [];
+    public List<OptionItem> MouseCursorOptions { get; } = [];
+    public List<OptionItem> HudOptions { get; } = [];
+    public Dictionary<string, List<CopyFileOp>> OptionsByName { get; } = new(StringComparer.OrdinalIgnoreCase);
 }

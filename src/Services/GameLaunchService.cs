@@ -190,13 +190,13 @@ public class GameLaunchService : IGameLaunchService, IDisposable
     /// <returns><c>true</c> when the game was launched successfully.</returns>
     public async Task<bool> LaunchAsync(bool multiplayer, IProgress<UpdateProgress>? progress, CancellationToken ct, bool offline = false)
     {
-        // completed is passed as 0 in every report while step counts up. The numbers shift when no
-        // old EXE2 exists: the copy message is then step 2, otherwise step 3.
-        var completed = 0;
+        // Each report gives the eight launch steps as the total and the current step as processed.
+        // The numbers shift when no old EXE2 exists: the copy message is then step 2, otherwise step 3.
+        const int launchSteps = 8;
         var step = 0;
 
         // 1. Read settings + 2. Parse manifest (parallel - both are independent)
-        progress?.Report(new UpdateProgress(completed, ++step, "Accessing ship's memory banks..."));
+        progress?.Report(new UpdateProgress(launchSteps, ++step, "Accessing ship's memory banks..."));
 
         // The settings load starts first so it runs alongside the manifest download.
         var iniTask = _store.LoadAsync(_iniPath, ct);
@@ -269,7 +269,7 @@ public class GameLaunchService : IGameLaunchService, IDisposable
         // then fall back to reusing the directory if a transient external handle remains.
         if (Directory.Exists(exe2Dir))
         {
-            progress?.Report(new UpdateProgress(completed, ++step, "Purging old flight logs..."));
+            progress?.Report(new UpdateProgress(launchSteps, ++step, "Purging old flight logs..."));
             // Returns false only when a leftover EXE2 can neither be deleted nor pruned, or EXE is
             // missing.
             var preparedDirectory = await PrepareWorkingDirectoryAsync(sourceDir, exe2Dir, ct).ConfigureAwait(false);
@@ -287,7 +287,7 @@ public class GameLaunchService : IGameLaunchService, IDisposable
         try
         {
             // Pipeline independent steps: file copy, option application, and game option settings
-            progress?.Report(new UpdateProgress(completed, ++step, "Initializing jump drive sequence..."));
+            progress?.Report(new UpdateProgress(launchSteps, ++step, "Initializing jump drive sequence..."));
 
             try
             {
@@ -304,7 +304,7 @@ public class GameLaunchService : IGameLaunchService, IDisposable
                 return false;
             }
 
-            progress?.Report(new UpdateProgress(completed, ++step, "Configuring shield harmonics..."));
+            progress?.Report(new UpdateProgress(launchSteps, ++step, "Configuring shield harmonics..."));
 
             // The settings hold these as integers; any non-zero value counts as enabled.
             var useLowRes = settings.UseLowRes != 0;
@@ -313,14 +313,14 @@ public class GameLaunchService : IGameLaunchService, IDisposable
             // against _gameRoot rather than EXE2.
             await ApplyGameOptionSettingsAsync(multiplayer, useLowRes, openSp, ct).ConfigureAwait(false);
 
-            progress?.Report(new UpdateProgress(completed, ++step, "Loading custom weapon loadout..."));
+            progress?.Report(new UpdateProgress(launchSteps, ++step, "Loading custom weapon loadout..."));
 
             // Receives the game root, not EXE2, together with the active shader, particle color,
             // mouse cursor and HUD selections from the settings.
             await _applier.ApplySelectionsAsync(settings, _gameRoot, settings.ActiveShader,
                 settings.ActiveParticleColor, settings.ActiveMouseCursor, settings.ActiveHudOption, progress, ct).ConfigureAwait(false);
 
-            progress?.Report(new UpdateProgress(completed, ++step, "Encrypting neural net access codes..."));
+            progress?.Report(new UpdateProgress(launchSteps, ++step, "Encrypting neural net access codes..."));
 
             // Must follow the directory copy, which skips the executable, and precede the
             // existence check below, which catches a missing source file.
@@ -335,13 +335,13 @@ public class GameLaunchService : IGameLaunchService, IDisposable
                 return false;
             }
 
-            progress?.Report(new UpdateProgress(completed, ++step, "Plotting trade lane coordinates..."));
+            progress?.Report(new UpdateProgress(launchSteps, ++step, "Plotting trade lane coordinates..."));
 
             // Built only after all file work, from the manifest switches and the window and aspect
             // toggles.
             var args = BuildLaunchArguments(manifest, settings);
 
-            progress?.Report(new UpdateProgress(completed, ++step, "Engaging cruise engines - see you in space..."));
+            progress?.Report(new UpdateProgress(launchSteps, ++step, "Engaging cruise engines - see you in space..."));
 
             await Task.Yield(); // Allow progress message to get processed
 
@@ -757,8 +757,6 @@ public class GameLaunchService : IGameLaunchService, IDisposable
                 // File is locked, wait briefly and retry
                 Thread.Sleep(100 * (attempt + 1)); // 100, 200, 300 ms
             }
-
-            break;
         }
     }
 
@@ -770,7 +768,7 @@ public class GameLaunchService : IGameLaunchService, IDisposable
     /// </summary>
     private async Task ApplyGameOptionSettingsAsync(bool multiplayer, bool useLowRes, bool openSp, CancellationToken ct)
     {
-        var audioDir = Path.Combine(_gameRoot, "DATA\\AUDIO");
+        var audioDir = Path.Combine(_gameRoot, "DATA", "AUDIO");
         var optionFilePath = Path.Combine(audioDir,
             multiplayer ? "canis0r.utf" :
             openSp ? "canis0.utf" :
@@ -992,7 +990,7 @@ public class GameLaunchService : IGameLaunchService, IDisposable
     private void CopyHiddenGameFile(bool multiplayer, string exe2Dir, CancellationToken ct)
     {
         var hiddenGameFileName = multiplayer ? "ambienteA.utf" : "ambienteB.utf";
-        var hiddenGameFile = Path.Combine(_gameRoot, "DATA\\AUDIO", hiddenGameFileName);
+        var hiddenGameFile = Path.Combine(_gameRoot, "DATA", "AUDIO", hiddenGameFileName);
 
         if (!File.Exists(hiddenGameFile))
         {
@@ -1041,14 +1039,14 @@ public class GameLaunchService : IGameLaunchService, IDisposable
         await _processLock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            // UseShellExecute starts the file through the shell instead of creating the process
-            // directly.
+            // On Windows UseShellExecute starts the file through the shell; elsewhere the file is
+            // started directly.
             var psi = new ProcessStartInfo
             {
                 FileName = exePath,
                 Arguments = args,
                 WorkingDirectory = exe2Dir,
-                UseShellExecute = true
+                UseShellExecute = OperatingSystem.IsWindows()
             };
 
             Process? process = null;

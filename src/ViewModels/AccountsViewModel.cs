@@ -24,7 +24,6 @@ using GameLauncher.Infrastructure;
 using GameLauncher.Models;
 using GameLauncher.Services;
 using GameLauncher.Services.Accounts;
-using GameLauncher.Services.Accounts.Importer;
 using GameLauncher.Services.Ui;
 using GameLauncher.Services.Ui.Settings;
 using GameLauncher.Services.Update;
@@ -78,7 +77,7 @@ public sealed class AccountsViewModel : ViewModelBase
     /// Reads and writes the launcher settings file, at _options.IniPath, where the two backup
     /// settings are kept.
     /// </summary>
-    private readonly ILauncherIniStore _iniStore;
+    private readonly Services.ILauncherIniStore _iniStore;
     private readonly ILogService _logs;
     private readonly ILauncherOptions _options;
     /// <summary>
@@ -135,7 +134,7 @@ public sealed class AccountsViewModel : ViewModelBase
         IUiSettings ui,
         IAdfAccountImporter adfImporter,
         IFlidsIniAccountImporter flidImporter,
-        ILauncherIniStore iniStore,
+        Services.ILauncherIniStore iniStore,
         ILauncherOptions options,
         IMpidBackupService mpidBackup)
     {

@@ -34,7 +34,7 @@ public class MainViewModel : ViewModelBase, IDisposable
     /// <summary>
     /// Base address passed with every plan to ExecutePlanAsync.
     /// </summary>
-    private static readonly Uri _baseUpdateUri = new("https://updates.launcher.example/DE/CFupdates20/");
+    private static readonly Uri _baseUpdateUri = new(Constants.NetworkConstants.BaseUpdateUrl.TrimEnd('/') + "/");
 
     private readonly IDialogService _dialogs;
     private readonly IGameLaunchService _launchService;

@@ -31,7 +31,7 @@ public sealed class SettingsViewModel : ViewModelBase, IDisposable
     private readonly string _iniPath;
     private readonly ILogService _log;
     private readonly IMusicService _music;
-    private readonly ILauncherIniStore _store;
+    private readonly Services.ILauncherIniStore _store;
 
     /// <summary>
     /// Indices into the matching option lists. Only the aspect ratio is clamped on load, so the
@@ -62,7 +62,7 @@ public sealed class SettingsViewModel : ViewModelBase, IDisposable
 
     public SettingsViewModel(
         IUiSettings ui,
-        ILauncherIniStore store,
+        Services.ILauncherIniStore store,
         IGameOptionApplier applier,
         ILogService log,
         IMusicService music,

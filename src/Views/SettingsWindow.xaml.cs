@@ -31,7 +31,7 @@ namespace GameLauncher.Views
             // Load launcher config
             if (DataContext is SettingsViewModel vm)
             {
-                await vm.LoadConfigAsync();
+                await vm.LoadAsync();
             }
         }
     }

@@ -66,7 +66,8 @@ namespace GameLauncher.Services.Update
             _downloader = downloader;
             _options = options;
             _iniEval = iniEval;
-            _gameRoot = options.GameRoot;
+            // options.GameRoot is the launcher folder; the game root is its parent, as in GameLaunchService.
+            _gameRoot = Path.GetFullPath(Path.Combine(options.GameRoot, ".."));
         }
 
         private static bool IsFileMetadataEqual(FileInfo fi, LocalHashEntry entry)
@@ -547,7 +548,7 @@ namespace GameLauncher.Services.Update
                 if (hasDelete)
                 {
                     if (fileInfo.Exists)
-                        items.Add(new PlanItem(PlanAction.Delete, filePath, targetPath: null, expectedHash: null));
+                        items.Add(new PlanItem(PlanAction.Delete, filePath, SourceRel: null, ExpectedHash: null));
 
                     cache.TryRemove(rawTarget, out _);
                 }
@@ -573,7 +574,7 @@ namespace GameLauncher.Services.Update
                 // 4) INI-Abschnitt passt nicht
                 else if (entry.IsIniUpdate)
                 {
-                    string actual;
+                    string actual = string.Empty;
 
                     bool needsUpdate = _iniEval.TryParse(entry.Hash, out var directive) && _iniEval.RequiresUpdateFor(filePath, directive, out actual);
                     if (needsUpdate)
@@ -615,7 +616,7 @@ namespace GameLauncher.Services.Update
                     {
                         try
                         {
-                            var fullPath = Path.GetFullPath(Path.Combine(_gameRoot, key.Replace('/', '\\')));
+                            var fullPath = Path.GetFullPath(Path.Combine(_gameRoot, key.Replace('/', Path.DirectorySeparatorChar)));
                             var fileInfo = new FileInfo(fullPath);
                             var actualHash = await _hasher.ComputeAsync(fullPath, token).ConfigureAwait(false);
 
@@ -759,11 +760,10 @@ namespace GameLauncher.Services.Update
                                     ? await _hasher.ComputeAsync(tmp, token).ConfigureAwait(false)
                                     : string.Empty;
 
-                                // Accept update even if hash doesn't match (server files may be updated before manifest)
+                                // A file whose hash differs from the manifest fails; the catch below counts it and removes the .tmp
                                 if (hasExpectedHash && !isAlways && !isIni && !actualHash.Equals(expectedHash, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    // Log warning but continue with the download
-                                    _log.LogWarning($"Hash mismatch after download: '{rel}' → expected {expectedHash}, got {actualHash}. Installing anyway (manifest may be outdated).");
+                                    throw new InvalidDataException($"Hash mismatch after download: '{rel}' → expected {expectedHash}, got {actualHash}.");
                                 }
 
                                 // Replacement with retries: move old file to .bak, then move new file into place

@@ -175,7 +175,7 @@ public sealed class ShadowWindowManager : IDisposable
             displayHeight
         );
 
-        _shadow.UpdateGeometry(rect, blur: 8, cornerRadius: 8);
+        _shadow.UpdateGeometry(rect, inflate: 8, cornerRadius: 8);
 
         // 確保陰影視窗可見（但不強制重新顯示，避免干擾）
         if (!_shadow.IsVisible) _shadow.Show();

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Text.Json;
+using GameLauncher.Models;
 using GameLauncher.Services.Hashing;
 using GameLauncher.Services.Ui;
 using GameLauncher.Services.Update.Download;
@@ -36,7 +37,8 @@ namespace GameLauncher.Services.Update.LauncherUpdate
             IFileHashService hasher,
             IFileDownloader downloader,
             ILogService log,
-            IIniDirectiveEvaluator iniEval)
+            IIniDirectiveEvaluator iniEval,
+            string? launcherExePath = null)
         {
             _source = source;
             _parser = parser;
@@ -45,7 +47,7 @@ namespace GameLauncher.Services.Update.LauncherUpdate
             _log = log;
             _iniEval = iniEval;
 
-            _launcherExePath = Environment.ProcessPath ??
+            _launcherExePath = launcherExePath ?? Environment.ProcessPath ??
                                  Process.GetCurrentProcess().MainModule?.FileName ??
                                  "GameLauncher.exe";
             _launcherRoot = Path.GetDirectoryName(_launcherExePath) ?? AppContext.BaseDirectory;
@@ -276,9 +278,10 @@ namespace GameLauncher.Services.Update.LauncherUpdate
                 {
                     ct.ThrowIfCancellationRequested();
 
+                    // A delete line alone is applied with the next update; it does not make one.
                     if (file.IsDelete)
                     {
-                        return true;
+                        continue;
                     }
 
                     if (!TryGetLauncherPath(file.Target, out var localPath))
@@ -545,7 +548,7 @@ namespace GameLauncher.Services.Update.LauncherUpdate
                 }
                 Directory.CreateDirectory(_updateStagingPath);
 
-                var baseUri = new Uri("https://updates.example/DE/CFupdates20/update.dat");
+                var baseUri = new Uri(Constants.NetworkConstants.UpdateUrl);
                 int total = filesToDownload.Count + filesToDelete.Count;
                 var processed = 0;
 
@@ -571,6 +574,14 @@ namespace GameLauncher.Services.Update.LauncherUpdate
 
                     // Download or copy the file
                     await _downloader.DownloadAsync(baseUri, file.Source, tmp, null, ct).ConfigureAwait(false);
+
+                    // A file whose hash differs from the manifest is refused (INI and "immer" lines carry no hash).
+                    if (!file.IsIniUpdate && !file.IsAlways && !string.IsNullOrWhiteSpace(file.Hash) &&
+                        !(await _hasher.ComputeAsync(tmp, ct).ConfigureAwait(false)).Equals(file.Hash, StringComparison.OrdinalIgnoreCase))
+                    {
+                        File.Delete(tmp);
+                        throw new InvalidDataException($"Hash mismatch for launcher update {file.Target}");
+                    }
                     
                     // Move to final name
                     GameLauncher.Services.Helpers.FileHelper.SafeMove(tmp, stagingFile, overwrite: true);

@@ -1,0 +1,8 @@
+/*
+ * Result of IWorkshopInspector.InspectAsync; no caller reads a member of it.
+ */
+namespace GameLauncher.Models;
+
+public sealed class WorkshopInspectionResult
+{
+}

@@ -1,0 +1,141 @@
+/*
+ * Test helpers: the launcher's service graph on a temp folder, a log that keeps its lines, an INI
+ * reader and a registry in memory (kernel32 and the registry are absent here), and an HTTP server
+ * on 127.0.0.1 that serves a folder.
+ */
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Net;
+using GameLauncher.Models;
+using GameLauncher.Services.Accounts;
+using GameLauncher.Services.Ui;
+using GameLauncher.Services.Update.IniFileService;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace System.ComponentModel
+{
+    // ICollectionView lives in WPF's WindowsBase; ILogService names it.
+    public interface ICollectionView : System.Collections.IEnumerable { }
+}
+
+namespace Microsoft.Win32
+{
+    // WPF's file dialog, which MpidBackupService opens; a test sets the file it "picks".
+    public class OpenFileDialog
+    {
+        public static string? Pick;
+        public string? Title, Filter, DefaultExt, InitialDirectory;
+        public bool CheckFileExists;
+        public string FileName { get; set; } = string.Empty;
+        public bool? ShowDialog() { FileName = Pick ?? string.Empty; return Pick is not null; }
+    }
+}
+
+namespace GameLauncher.Tests
+{
+    public sealed class TestLog : ILogService
+    {
+        private readonly ObservableCollection<LogEntry> _entries = [];
+        public TestLog() => Entries = new(_entries);
+        public ReadOnlyObservableCollection<LogEntry> Entries { get; }
+        public void Add(string category, string message) { lock (_entries) _entries.Add(new LogEntry { Category = category, Message = message }); }
+        public void Clear() => _entries.Clear();
+        public ICollectionView CreateView() => throw new NotSupportedException();
+    }
+
+    public sealed class TestIniFile : IIniFileService
+    {
+        public string ReadValue(string iniPath, string section, string key)
+        {
+            string? current = null;
+            foreach (var raw in File.ReadAllLines(iniPath))
+            {
+                var line = raw.Trim();
+                if (line.StartsWith('[')) current = line.Trim('[', ']');
+                else if (string.Equals(current, section, StringComparison.OrdinalIgnoreCase) && line.Split('=', 2) is [var k, var v]
+                         && k.Trim().Equals(key, StringComparison.OrdinalIgnoreCase)) return v.Trim();
+            }
+            return string.Empty;
+        }
+    }
+
+    public sealed class TestRegistry : IFreelancerRegistryService
+    {
+        public string? Name, Sig, InstallKey = "TESTKEY";
+        public string? ReadInstallKey() => InstallKey;
+        public string? ReadMpAccountName() => Name;
+        public string? ReadMpAccountNameSig() => Sig;
+        public void WriteMpAccount(string name, string sig) => (Name, Sig) = (name, sig);
+    }
+
+    /// <summary>A temp install: Root/CFLauncher is the launcher folder, Root the game root; Server serves Updates.</summary>
+    public sealed class TestInstall : IDisposable
+    {
+        public string Root { get; } = Directory.CreateTempSubdirectory("gl-test").FullName;
+        public string Launcher => Path.Combine(Root, "CFLauncher");
+        public string Updates => Path.Combine(Root, "..", Path.GetFileName(Root) + "-server");
+        public HttpListener Server { get; } = new();
+        public string BaseUrl { get; }
+        public TestRegistry Registry { get; } = new();
+
+        public TestInstall()
+        {
+            Directory.CreateDirectory(Launcher);
+            Directory.CreateDirectory(Updates);
+            var port = Random.Shared.Next(20000, 60000);
+            BaseUrl = $"http://127.0.0.1:{port}/";
+            Server.Prefixes.Add(BaseUrl);
+            Server.Start();
+            _ = Task.Run(Serve);
+        }
+
+        private async Task Serve()
+        {
+            while (Server.IsListening)
+            {
+                HttpListenerContext ctx;
+                try { ctx = await Server.GetContextAsync(); } catch { return; }
+                var path = Path.Combine(Updates, Uri.UnescapeDataString(ctx.Request.Url!.AbsolutePath.TrimStart('/')));
+                if (File.Exists(path))
+                {
+                    var bytes = await File.ReadAllBytesAsync(path);
+                    ctx.Response.ContentLength64 = bytes.Length;
+                    if (ctx.Request.HttpMethod != "HEAD") await ctx.Response.OutputStream.WriteAsync(bytes);
+                }
+                else ctx.Response.StatusCode = Directory.Exists(path) ? 200 : 404;
+                ctx.Response.Close();
+            }
+        }
+
+        public void Write(string rel, string text) => WriteTo(Root, rel, text);
+        public void Publish(string rel, string text) => WriteTo(Updates, rel, text);
+
+        private static void WriteTo(string dir, string rel, string text)
+        {
+            var path = Path.Combine(dir, rel);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, text);
+        }
+
+        public static string Md5(string text) => Convert.ToHexString(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(text)));
+
+        /// <summary>The app's registrations, pointed at this server, with the log, INI reader and registry replaced.</summary>
+        public ServiceProvider Build(Action<IServiceCollection>? configure = null)
+        {
+            var services = new ServiceCollection();
+            services.AddLauncherServices(Launcher);
+            services.AddSingleton<GameLauncher.Services.Update.IUpdateSource>(_ => new GameLauncher.Services.Update.HttpUpdateSource(BaseUrl + "update.dat"));
+            services.AddSingleton<ILogService, TestLog>();
+            services.AddSingleton<IIniFileService, TestIniFile>();
+            services.AddSingleton<IFreelancerRegistryService>(Registry);
+            configure?.Invoke(services);
+            return services.BuildServiceProvider();
+        }
+
+        public void Dispose()
+        {
+            Server.Close();
+            try { Directory.Delete(Root, true); Directory.Delete(Updates, true); } catch { }
+        }
+    }
+}
