@@ -12,6 +12,8 @@ using GameLauncher.Services.Ui;
 using GameLauncher.Services.Update.IniFileService;
 using Microsoft.Extensions.DependencyInjection;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace System.ComponentModel
 {
     // ICollectionView lives in WPF's WindowsBase; ILogService names it.
@@ -30,6 +32,7 @@ namespace Microsoft.Win32
         public bool? ShowDialog() { FileName = Pick ?? string.Empty; return Pick is not null; }
     }
 }
+
 
 namespace GameLauncher.Tests
 {
@@ -68,34 +71,36 @@ namespace GameLauncher.Tests
         public void WriteMpAccount(string name, string sig) => (Name, Sig) = (name, sig);
     }
 
-    /// <summary>A temp install: Root/CFLauncher is the launcher folder, Root the game root; Server serves Updates.</summary>
-    public sealed class TestInstall : IDisposable
+    /// <summary>
+    /// One HTTP server on 127.0.0.1 for the test run; LAUNCHER_UPDATE_URL points the launcher's one
+    /// update address at it before anything reads it. It serves the current test's update folder.
+    /// </summary>
+    public static class TestServer
     {
-        public string Root { get; } = Directory.CreateTempSubdirectory("gl-test").FullName;
-        public string Launcher => Path.Combine(Root, "CFLauncher");
-        public string Updates => Path.Combine(Root, "..", Path.GetFileName(Root) + "-server");
-        public HttpListener Server { get; } = new();
-        public string BaseUrl { get; }
-        public TestRegistry Registry { get; } = new();
+        private static readonly HttpListener Listener = new();
+        public static string BaseUrl { get; private set; } = string.Empty;
+        public static string Folder { get; set; } = string.Empty;
 
-        public TestInstall()
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Start()
         {
-            Directory.CreateDirectory(Launcher);
-            Directory.CreateDirectory(Updates);
-            var port = Random.Shared.Next(20000, 60000);
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
             BaseUrl = $"http://127.0.0.1:{port}/";
-            Server.Prefixes.Add(BaseUrl);
-            Server.Start();
+            Environment.SetEnvironmentVariable("LAUNCHER_UPDATE_URL", BaseUrl);
+            Listener.Prefixes.Add(BaseUrl);
+            Listener.Start();
             _ = Task.Run(Serve);
         }
 
-        private async Task Serve()
+        private static async Task Serve()
         {
-            while (Server.IsListening)
+            while (true)
             {
-                HttpListenerContext ctx;
-                try { ctx = await Server.GetContextAsync(); } catch { return; }
-                var path = Path.Combine(Updates, Uri.UnescapeDataString(ctx.Request.Url!.AbsolutePath.TrimStart('/')));
+                var ctx = await Listener.GetContextAsync();
+                var path = Path.Combine(Folder, Uri.UnescapeDataString(ctx.Request.Url!.AbsolutePath.TrimStart('/')));
                 if (File.Exists(path))
                 {
                     var bytes = await File.ReadAllBytesAsync(path);
@@ -105,6 +110,23 @@ namespace GameLauncher.Tests
                 else ctx.Response.StatusCode = Directory.Exists(path) ? 200 : 404;
                 ctx.Response.Close();
             }
+        }
+    }
+
+    /// <summary>A temp install: Root/CFLauncher is the launcher folder, Root the game root; the server serves Updates.</summary>
+    public sealed class TestInstall : IDisposable
+    {
+        public string Root { get; } = Directory.CreateTempSubdirectory("gl-test").FullName;
+        public string Launcher => Path.Combine(Root, "CFLauncher");
+        public string Updates => Path.Combine(Root, "server");
+        public string BaseUrl => TestServer.BaseUrl;
+        public TestRegistry Registry { get; } = new();
+
+        public TestInstall()
+        {
+            Directory.CreateDirectory(Launcher);
+            Directory.CreateDirectory(Updates);
+            TestServer.Folder = Updates;
         }
 
         public void Write(string rel, string text) => WriteTo(Root, rel, text);
@@ -124,7 +146,6 @@ namespace GameLauncher.Tests
         {
             var services = new ServiceCollection();
             services.AddLauncherServices(Launcher);
-            services.AddSingleton<GameLauncher.Services.Update.IUpdateSource>(_ => new GameLauncher.Services.Update.HttpUpdateSource(BaseUrl + "update.dat"));
             services.AddSingleton<ILogService, TestLog>();
             services.AddSingleton<IIniFileService, TestIniFile>();
             services.AddSingleton<IFreelancerRegistryService>(Registry);
@@ -134,8 +155,7 @@ namespace GameLauncher.Tests
 
         public void Dispose()
         {
-            Server.Close();
-            try { Directory.Delete(Root, true); Directory.Delete(Updates, true); } catch { }
+            try { Directory.Delete(Root, true); } catch { }
         }
     }
 }
