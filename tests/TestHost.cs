@@ -17,7 +17,54 @@ using Microsoft.Extensions.DependencyInjection;
 namespace System.ComponentModel
 {
     // ICollectionView lives in WPF's WindowsBase; ILogService names it.
-    public interface ICollectionView : System.Collections.IEnumerable { }
+    public interface ICollectionView : System.Collections.IEnumerable
+    {
+        Predicate<object>? Filter { get; set; }
+        void Refresh();
+    }
+}
+
+namespace System.Windows
+{
+    // The WPF calls the view models make; a test reads what was shown or copied and sets the answer.
+    public enum MessageBoxButton { OK, OKCancel, YesNoCancel = 3, YesNo }
+    public enum MessageBoxImage { None, Error = 16, Warning = 48, Information = 64 }
+    public enum MessageBoxResult { None, OK, Cancel, Yes = 6, No }
+
+    public static class MessageBox
+    {
+        public static string LastText = string.Empty;
+        public static MessageBoxResult Answer = MessageBoxResult.Yes;
+        public static MessageBoxResult Show(string text, string caption, MessageBoxButton button, MessageBoxImage image)
+        {
+            LastText = text;
+            return Answer;
+        }
+    }
+
+    public static class Clipboard
+    {
+        public static string Text = string.Empty;
+        public static void SetText(string text) => Text = text;
+    }
+
+    public class Application
+    {
+        public static Application Current { get; } = new();
+        public Threading.Dispatcher Dispatcher { get; } = new();
+    }
+}
+
+namespace System.Windows.Threading
+{
+    public class Dispatcher
+    {
+        public Task InvokeAsync(Action action)
+        {
+            action();
+            return Task.CompletedTask;
+        }
+    }
 }
 
 namespace Microsoft.Win32
@@ -31,6 +78,36 @@ namespace Microsoft.Win32
         public string FileName { get; set; } = string.Empty;
         public bool? ShowDialog() { FileName = Pick ?? string.Empty; return Pick is not null; }
     }
+
+    public class SaveFileDialog : OpenFileDialog { }
+
+    // The Windows registry is absent here: an in-memory one, holding the machine's product id that
+    // the account generator reads.
+    public enum RegistryValueKind { String = 1, Binary = 3 }
+
+    public static class Registry
+    {
+        public static readonly RegistryKey CurrentUser = new(), LocalMachine = new();
+
+        static Registry() => LocalMachine.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion")
+            .SetValue("DigitalProductId", new byte[] { 1, 2, 3, 4 }, RegistryValueKind.Binary);
+    }
+
+    public sealed class RegistryKey : IDisposable
+    {
+        private readonly Dictionary<string, RegistryKey> _subKeys = new(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, object> _values = new(StringComparer.OrdinalIgnoreCase);
+
+        public RegistryKey? OpenSubKey(string path, bool writable = false) =>
+            path.Split('\\').Aggregate((RegistryKey?)this, (k, n) => k is not null && k._subKeys.TryGetValue(n, out var sub) ? sub : null);
+
+        public RegistryKey CreateSubKey(string path, bool writable = false) =>
+            path.Split('\\').Aggregate(this, (k, n) => k._subKeys.TryGetValue(n, out var sub) ? sub : k._subKeys[n] = new());
+
+        public object? GetValue(string name) => _values.GetValueOrDefault(name);
+        public void SetValue(string name, object value, RegistryValueKind kind) => _values[name] = value;
+        public void Dispose() { }
+    }
 }
 
 
@@ -43,7 +120,28 @@ namespace GameLauncher.Tests
         public ReadOnlyObservableCollection<LogEntry> Entries { get; }
         public void Add(string category, string message) { lock (_entries) _entries.Add(new LogEntry { Category = category, Message = message }); }
         public void Clear() => _entries.Clear();
-        public ICollectionView CreateView() => throw new NotSupportedException();
+        public ICollectionView CreateView() => new View(Entries);
+
+        // Stands in for WPF's collection view: the entries that pass Filter.
+        private sealed class View(IEnumerable<LogEntry> source) : ICollectionView
+        {
+            public Predicate<object>? Filter { get; set; }
+            public void Refresh() { }
+            public System.Collections.IEnumerator GetEnumerator() => source.Where(e => Filter?.Invoke(e) ?? true).GetEnumerator();
+        }
+    }
+
+    public sealed class TestMusic : GameLauncher.Services.BackgroundMusic.IMusicService
+    {
+        public bool IsEnabled { get; set; } = true;
+        public bool IsMusicAvailable => false;
+        public double Volume { get; set; } = 0.035;
+        public event EventHandler? IsEnabledChanged { add { } remove { } }
+        public event EventHandler? MusicAvailabilityChanged { add { } remove { } }
+        public void PauseMusic() { }
+        public void PlayMusic(string path = null) { }
+        public void StopMusic() { }
+        public void Dispose() { }
     }
 
     public sealed class TestIniFile : IIniFileService

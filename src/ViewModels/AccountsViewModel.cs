@@ -168,6 +168,7 @@ public sealed class AccountsViewModel : ViewModelBase
         RegenerateSigCommand = new RelayCommand(_ => RegenerateSig(), _ => Selected is not null);
         VerifySigCommand = new RelayCommand(_ => VerifySig(), _ => Selected is not null);
         RestoreBackupCommand = new AsyncRelayCommand(RestoreBackupAsync, _ => true);
+        CopySelectedMpidCommand = new RelayCommand(_ => System.Windows.Clipboard.SetText(Selected!.MpAccountName), _ => Selected is not null);
 
         // Attached before any load so later adds, removals and moves subscribe to new accounts and
         // mark the list as changed.

@@ -90,6 +90,8 @@ public sealed class SettingsViewModel : ViewModelBase, IDisposable
         // Goes through the MusicVolume setter, so the value is clamped and the write is skipped if
         // the volume is already 0.035.
         ResetMusicVolumeCommand = new RelayCommand(_ => MusicVolume = 0.035);
+        SaveCommand = new AsyncRelayCommand(AutoSaveAsync);
+        ApplyCommand = new AsyncRelayCommand(AutoSaveAndApplyAspectRatioAsync);
     }
 
     public IUiSettings Ui { get; }
@@ -378,7 +380,7 @@ public sealed class SettingsViewModel : ViewModelBase, IDisposable
             // Only the aspect ratio is clamped. A stored 5 with three options becomes 2, and with
             // no options the index is 0.
             int aspectRatio = aspectRatioOptions.Count > 0
-                ? Math.Clamp(model.AspectRatio.Value, 0, aspectRatioOptions.Count - 1)
+                ? Math.Clamp(model.AspectRatio ?? 0, 0, aspectRatioOptions.Count - 1)
                 : 0;
 
             bool windowMode = model.WindowMode != 0;

@@ -19,6 +19,8 @@ namespace GameLauncher.Views
             DataContext = vm;
         }
 
+        private void Close_Click(object sender, RoutedEventArgs e) => Close();
+
         /// <summary>
         /// Entries are dropped while the DataContext is not a LogViewModel.
         /// </summary>

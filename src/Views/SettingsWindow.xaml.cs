@@ -23,6 +23,8 @@ namespace GameLauncher.Views
             base.OnClosed(e);
         }
 
+        private void Close_Click(object sender, RoutedEventArgs e) => Close();
+
         /// <summary>
         /// Nothing loads if the DataContext is not a SettingsViewModel by the time Loaded fires.
         /// </summary>
