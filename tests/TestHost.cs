@@ -48,22 +48,51 @@ namespace System.Windows
         public static void SetText(string text) => Text = text;
     }
 
-    public class Application
+    public class Application : Threading.DispatcherObject
     {
         public static Application Current { get; } = new();
-        public Threading.Dispatcher Dispatcher { get; } = new();
+        public Window? MainWindow { get; set; }
+        public void Shutdown(int exitCode) { }
     }
+
+    public class Window
+    {
+        public Window? Owner { get; set; }
+        public bool? ShowDialog() => true;
+    }
+}
+
+namespace GameLauncher.Views
+{
+    // The main view model's dialogs; the update dialogs answer "no update".
+    public class AboutWindow : System.Windows.Window { }
+    public class UpdateGameDialog : System.Windows.Window { public bool UserWantsUpdate, WasAborted; }
+    public class UpdateLauncherDialog : System.Windows.Window { public bool UserWantsUpdate; }
+}
+
+namespace GameLauncher.Services.BackgroundMusic
+{
+    // The WPF music player is not built here; the main view model names its default track.
+    public static class MusicService { public static string DefaultMusicPath => "music.wav"; }
 }
 
 namespace System.Windows.Threading
 {
+    public enum DispatcherPriority { Background = 4 }
+
+    public class DispatcherObject
+    {
+        public Dispatcher Dispatcher { get; } = new();
+    }
+
+    // Runs every call at once on the caller's thread.
     public class Dispatcher
     {
-        public Task InvokeAsync(Action action)
-        {
-            action();
-            return Task.CompletedTask;
-        }
+        public bool CheckAccess() => true;
+        public Task<T> InvokeAsync<T>(Func<T> func) => Task.FromResult(func());
+        public Task InvokeAsync(Action action) { action(); return Task.CompletedTask; }
+        public object? BeginInvoke(Delegate method, params object[] args) => method.DynamicInvoke(args);
+        public object? BeginInvoke(DispatcherPriority priority, Delegate method) => method.DynamicInvoke();
     }
 }
 
@@ -178,6 +207,8 @@ namespace GameLauncher.Tests
         private static readonly HttpListener Listener = new();
         public static string BaseUrl { get; private set; } = string.Empty;
         public static string Folder { get; set; } = string.Empty;
+        /// <summary>While set, every request is refused with 503, as by a stopped server behind a proxy.</summary>
+        public static bool Down { get; set; }
 
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Start()
@@ -198,6 +229,12 @@ namespace GameLauncher.Tests
             while (true)
             {
                 var ctx = await Listener.GetContextAsync();
+                if (Down)
+                {
+                    ctx.Response.StatusCode = 503;
+                    ctx.Response.Close();
+                    continue;
+                }
                 var path = Path.Combine(Folder, Uri.UnescapeDataString(ctx.Request.Url!.AbsolutePath.TrimStart('/')));
                 if (File.Exists(path))
                 {

@@ -132,6 +132,8 @@ public partial class TitleBar : UserControl
             return;
         }
 
+        // Handled here, so the hosting window's own drag handler does not start a second drag.
+        e.Handled = true;
         try
         {
             // DragMove throws if the left button is no longer pressed, and the empty catch absorbs

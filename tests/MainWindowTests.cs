@@ -1,0 +1,80 @@
+using System.Text.RegularExpressions;
+using GameLauncher.Models;
+using GameLauncher.Services.BackgroundMusic;
+using GameLauncher.Services.Ui;
+using GameLauncher.Services.Update;
+using GameLauncher.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace GameLauncher.Tests;
+
+public class MainWindowTests
+{
+    private sealed class TestDialogs : IDialogService
+    {
+        public readonly List<Type> Shown = [];
+        public bool? ShowModal<TViewModel>() where TViewModel : class { Shown.Add(typeof(TViewModel)); return true; }
+        public void ShowModeless<TViewModel>() where TViewModel : class => Shown.Add(typeof(TViewModel));
+    }
+
+    private sealed class Progress : IProgress<UpdateProgress>
+    {
+        public void Report(UpdateProgress value) { }
+    }
+
+    [Fact]
+    public async Task ServerDown_SetsOfflineMode_RetryClearsIt_TitleBarCommandsOpenWindows()
+    {
+        using var install = new TestInstall();
+        install.Publish("update.dat", "[UpdateFiles]\n");
+        var dialogs = new TestDialogs();
+        using var sp = install.Build(s => s.AddSingleton<IMusicService, TestMusic>().AddSingleton<IDialogService>(dialogs));
+        var vm = ActivatorUtilities.CreateInstance<MainViewModel>(sp);
+
+        TestServer.Down = true;
+        try
+        {
+            Assert.False(await vm.RunStartupUpdateAsync(new Progress()));
+        }
+        finally
+        {
+            TestServer.Down = false;
+        }
+        Assert.True(vm.IsOfflineMode);
+        Assert.True(vm.StartSingleCommand.CanExecute(null));
+        Assert.False(vm.StartMultiCommand.CanExecute(null));
+
+        Assert.True(await vm.RunStartupUpdateAsync(new Progress()));
+        Assert.False(vm.IsOfflineMode);
+        Assert.True(vm.StartMultiCommand.CanExecute(null));
+        Assert.False(vm.CancelUpdateCommand!.CanExecute(null));
+
+        vm.SettingsCommand.Execute(null);
+        vm.AccountsCommand.Execute(null);
+        vm.LogCommand.Execute(null);
+        Assert.Equal([typeof(SettingsViewModel), typeof(AccountsViewModel), typeof(LogViewModel)], dialogs.Shown);
+        vm.ToggleMusicCommand.Execute(null);
+        Assert.False(vm.IsMusicEnabled);
+    }
+
+    [Theory]
+    [InlineData("Views/MainWindow.xaml", typeof(MainViewModel))]
+    [InlineData("Controls/TitleBar.xaml", typeof(MainViewModel))]
+    [InlineData("Views/SettingsWindow.xaml", typeof(SettingsViewModel), typeof(OptionItem))]
+    [InlineData("Views/AccountsWindow.xaml", typeof(AccountsViewModel), typeof(FreelancerAccount))]
+    [InlineData("Views/LogWindow.xaml", typeof(LogViewModel), typeof(LogEntry))]
+    public void EveryBindingPath_NamesAViewModelMember(string xaml, params Type[] types)
+    {
+        var path = Path.Combine(SourceDir(), "..", "src", xaml);
+        // Bindings to a named element bind the control's own properties, not the view model's.
+        var paths = Regex.Matches(File.ReadAllText(path), @"\{Binding (?:Path=)?(\w+)[^}]*\}")
+            .Where(m => !m.Value.Contains("ElementName"))
+            .Select(m => m.Groups[1].Value).ToList();
+
+        Assert.NotEmpty(paths);
+        Assert.All(paths, p => Assert.Contains(types, t => t.GetProperty(p) is not null));
+    }
+
+    private static string SourceDir([System.Runtime.CompilerServices.CallerFilePath] string file = "") => Path.GetDirectoryName(file)!;
+}
