@@ -1,7 +1,9 @@
+using GameLauncher.Infrastructure;
 using GameLauncher.Models;
 using GameLauncher.Services;
 using GameLauncher.Services.Accounts;
 using GameLauncher.Services.Update.LauncherUpdate;
+using GameLauncher.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -51,9 +53,10 @@ public class LaunchTests
         using var install = GameInstall(Ini);
         using var sp = install.Build();
 
-        var ok = await sp.GetRequiredService<IGameLaunchService>().LaunchAsync(false, null, CancellationToken.None);
+        var vm = ActivatorUtilities.CreateInstance<MainViewModel>(sp);
+        await ((AsyncRelayCommand)vm.StartSingleCommand).ExecuteAsync();
 
-        Assert.True(ok);
+        Assert.StartsWith("Docking complete", vm.UpdateStatusText);
         var record = File.ReadAllLines(Path.Combine(install.Root, "standin-game.log"));
         Assert.Equal("args=-nointro -w", record[0]);
         Assert.Equal("cwd=" + Path.Combine(install.Root, "EXE2"), record[1]);
@@ -72,9 +75,10 @@ public class LaunchTests
         await store.SaveAsync([account], "TESTKEY", CancellationToken.None);
         sp.GetRequiredService<IFreelancerRegistryService>().WriteMpAccount("MP-1", "SIG");
 
-        var ok = await sp.GetRequiredService<IGameLaunchService>().LaunchAsync(true, null, CancellationToken.None);
+        var vm = ActivatorUtilities.CreateInstance<MainViewModel>(sp);
+        await ((AsyncRelayCommand)vm.StartMultiCommand).ExecuteAsync();
 
-        Assert.True(ok);
+        Assert.StartsWith("Docking complete", vm.UpdateStatusText);
         Assert.Equal("args=-nointro", File.ReadAllLines(Path.Combine(install.Root, "standin-game.log"))[0]);
         Assert.Equal("multi", File.ReadAllText(Path.Combine(install.Root, "EXE", "mode.txt")));
         var saved = await store.LoadAsync(CancellationToken.None);
@@ -102,11 +106,13 @@ public class LaunchTests
         var staging = Path.Combine(install.Launcher, ".update_staging");
         Assert.Equal("v2", File.ReadAllText(Path.Combine(staging, "readme.txt")));
         Assert.Equal("readme.txt", File.ReadAllText(Path.Combine(staging, "readme.txt.target")));
-        Assert.True(await self.CheckForPendingUpdatesAsync());
+        var vm = ActivatorUtilities.CreateInstance<MainViewModel>(sp);
+        vm.LauncherUpdatePending = await self.CheckForPendingUpdatesAsync();
+        Assert.True(vm.RestartLauncherCommand!.CanExecute(null));
 
         var oldTmp = Environment.GetEnvironmentVariable("TMPDIR");
         Environment.SetEnvironmentVariable("TMPDIR", tmp);
-        try { self.ApplyUpdatesAndRestart(); } finally { Environment.SetEnvironmentVariable("TMPDIR", oldTmp); }
+        try { vm.RestartLauncherCommand.Execute(null); } finally { Environment.SetEnvironmentVariable("TMPDIR", oldTmp); }
         var batch = File.ReadAllText(Assert.Single(Directory.GetFiles(tmp, "UpdateLauncher_*.bat")));
         Assert.Contains($"move /y \"{Path.Combine(staging, "readme.txt")}\" \"{Path.Combine(install.Launcher, "readme.txt")}\"", batch);
         Assert.Contains("del /f /q \"" + Path.Combine(install.Launcher, "old.txt"), batch);

@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using GameLauncher.Models;
-using GameLauncher.Services.BackgroundMusic;
 using GameLauncher.Services.Ui;
 using GameLauncher.Services.Update;
 using GameLauncher.ViewModels;
@@ -11,13 +10,6 @@ namespace GameLauncher.Tests;
 
 public class MainWindowTests
 {
-    private sealed class TestDialogs : IDialogService
-    {
-        public readonly List<Type> Shown = [];
-        public bool? ShowModal<TViewModel>() where TViewModel : class { Shown.Add(typeof(TViewModel)); return true; }
-        public void ShowModeless<TViewModel>() where TViewModel : class => Shown.Add(typeof(TViewModel));
-    }
-
     private sealed class Progress : IProgress<UpdateProgress>
     {
         public void Report(UpdateProgress value) { }
@@ -29,7 +21,7 @@ public class MainWindowTests
         using var install = new TestInstall();
         install.Publish("update.dat", "[UpdateFiles]\n");
         var dialogs = new TestDialogs();
-        using var sp = install.Build(s => s.AddSingleton<IMusicService, TestMusic>().AddSingleton<IDialogService>(dialogs));
+        using var sp = install.Build(s => s.AddSingleton<IDialogService>(dialogs));
         var vm = ActivatorUtilities.CreateInstance<MainViewModel>(sp);
 
         TestServer.Down = true;
@@ -56,6 +48,29 @@ public class MainWindowTests
         Assert.Equal([typeof(SettingsViewModel), typeof(AccountsViewModel), typeof(LogViewModel)], dialogs.Shown);
         vm.ToggleMusicCommand.Execute(null);
         Assert.False(vm.IsMusicEnabled);
+    }
+
+    [Fact]
+    public async Task CancelCommand_StopsARunningUpdate_AndTheGameIsNotStarted()
+    {
+        using var install = new TestInstall();
+        install.Publish("update.dat", "[UpdateFiles]\n" + string.Concat(
+            new[] { "a", "b", "c" }.Select(n => $"EXE/{n}.dll|files/{n}.dll|{TestInstall.Md5(n)}\n")));
+        foreach (var n in new[] { "a", "b", "c" }) install.Publish($"files/{n}.dll", n);
+        using var sp = install.Build(s => s.AddSingleton<ILauncherOptions>(new LauncherOptions(install.Launcher, Path.Combine(install.Launcher, "Launcher.ini"), 1)));
+        var vm = ActivatorUtilities.CreateInstance<MainViewModel>(sp);
+        await vm.RunStartupUpdateAsync(new Progress());
+        vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(vm.UpdateStatusText) && vm.UpdateStatusText.StartsWith("Updating")) vm.CancelUpdateCommand!.Execute(null);
+        };
+
+        await ((Infrastructure.AsyncRelayCommand)vm.StartMultiCommand).ExecuteAsync();
+
+        Assert.Equal("Abort sequence initiated. Returning to base...", vm.UpdateStatusText);
+        Assert.False(vm.IsUpdateInProgress);
+        Assert.Equal(2, new[] { "a", "b", "c" }.Count(n => !File.Exists(Path.Combine(install.Root, "EXE", n + ".dll"))));
+        Assert.False(File.Exists(Path.Combine(install.Root, "standin-game.log")));
     }
 
     [Theory]

@@ -173,6 +173,14 @@ namespace GameLauncher.Tests
         public void Dispose() { }
     }
 
+    /// <summary>Records the windows the main view model opens.</summary>
+    public sealed class TestDialogs : IDialogService
+    {
+        public readonly List<Type> Shown = [];
+        public bool? ShowModal<TViewModel>() where TViewModel : class { Shown.Add(typeof(TViewModel)); return true; }
+        public void ShowModeless<TViewModel>() where TViewModel : class => Shown.Add(typeof(TViewModel));
+    }
+
     public sealed class TestIniFile : IIniFileService
     {
         public string ReadValue(string iniPath, string section, string key)
@@ -284,6 +292,8 @@ namespace GameLauncher.Tests
             services.AddSingleton<ILogService, TestLog>();
             services.AddSingleton<IIniFileService, TestIniFile>();
             services.AddSingleton<IFreelancerRegistryService>(Registry);
+            services.AddSingleton<GameLauncher.Services.BackgroundMusic.IMusicService, TestMusic>();
+            services.AddSingleton<IDialogService, TestDialogs>();
             configure?.Invoke(services);
             return services.BuildServiceProvider();
         }

@@ -69,31 +69,6 @@ public class UpdateTests
     }
 
     [Fact]
-    public async Task CancelledUpdate_StopsWithOperationCanceled()
-    {
-        using var install = new TestInstall();
-        install.Publish("update.dat", "[UpdateFiles]\n" + string.Concat(
-            new[] { "a", "b", "c" }.Select(n => $"EXE/{n}.dll|files/{n}.dll|{TestInstall.Md5(n)}\n")));
-        foreach (var n in new[] { "a", "b", "c" }) install.Publish($"files/{n}.dll", n);
-        using var sp = install.Build(s => s.AddSingleton<ILauncherOptions>(
-            new LauncherOptions(install.Launcher, Path.Combine(install.Launcher, "Launcher.ini"), 1)));
-        var coordinator = sp.GetRequiredService<IUpdateCoordinator>();
-        var plan = await coordinator.BuildPlanAsync(CancellationToken.None);
-        using var cts = new CancellationTokenSource();
-        var statuses = new List<string>();
-
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => coordinator.ExecutePlanAsync(plan,
-            new Uri(install.BaseUrl), new SyncProgress(p =>
-            {
-                statuses.Add(p.Status);
-                if (p.Status.StartsWith("Updating")) cts.Cancel();
-            }), cts.Token));
-
-        Assert.Equal("Update cancelled.", statuses[^1]);
-        Assert.Equal(2, new[] { "a", "b", "c" }.Count(n => !File.Exists(Path.Combine(install.Root, "EXE", n + ".dll"))));
-    }
-
-    [Fact]
     public async Task ReadmeSample_ParsesIntoManifest()
     {
         var readme = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "README.md"));
@@ -108,10 +83,5 @@ public class UpdateTests
         Assert.Contains(manifest.GameFileUpdates, f => f.Target == "EXE/common.dll" && f.Source == "files/EXE/common.dll" && f.Hash.Length == 32);
         Assert.Single(manifest.LauncherUpdates);
         Assert.False(string.IsNullOrWhiteSpace(manifest.FlArguments));
-    }
-
-    private sealed class SyncProgress(Action<UpdateProgress> report) : IProgress<UpdateProgress>
-    {
-        public void Report(UpdateProgress value) => report(value);
     }
 }

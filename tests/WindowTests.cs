@@ -2,7 +2,6 @@ using System.Windows;
 using GameLauncher.Infrastructure;
 using GameLauncher.Models;
 using GameLauncher.Services.Accounts;
-using GameLauncher.Services.BackgroundMusic;
 using GameLauncher.Services.Ui;
 using GameLauncher.Services.Update;
 using GameLauncher.ViewModels;
@@ -14,9 +13,6 @@ namespace GameLauncher.Tests;
 /// <summary>The accounts, settings and log windows' view models, built as the composition root builds them.</summary>
 public class WindowTests
 {
-    private static ServiceProvider Build(TestInstall install) =>
-        install.Build(s => s.AddSingleton<IMusicService, TestMusic>());
-
     private static async Task<AccountsViewModel> LoadedAccounts(IServiceProvider sp)
     {
         var vm = ActivatorUtilities.CreateInstance<AccountsViewModel>(sp);
@@ -30,7 +26,7 @@ public class WindowTests
     public async Task Accounts_AddMoveDelete_SavedToAccountsJson_AndReloaded()
     {
         using var install = new TestInstall();
-        using var sp = Build(install);
+        using var sp = install.Build();
         var vm = await LoadedAccounts(sp);
 
         foreach (var name in new[] { "A", "B", "C" })
@@ -55,7 +51,7 @@ public class WindowTests
     public async Task Accounts_ImportAdfAndFlidsIni_SkipsDuplicates()
     {
         using var install = new TestInstall();
-        using var sp = Build(install);
+        using var sp = install.Build();
         var vm = await LoadedAccounts(sp);
         install.Write("pilots.adf", "ADF\nAlpha\nID-ONE\nSIG-ONE\n<COMENTARIO>\nfirst pilot\n</COMENTARIO>\n\nBeta\nID-TWO\n\n");
         install.Write("FLIDs.ini", "[General]\nMAN=ignored\n[FLID Trader]\nINSTALL=KEY\nMAN=ID-THREE\nMANS=SIG-THREE\nDISC=trader\n");
@@ -79,7 +75,7 @@ public class WindowTests
     public async Task Accounts_VerifyReportsBadSignature_CopyMpid_ActivateWritesRegistry_AndProtectsActive()
     {
         using var install = new TestInstall();
-        using var sp = Build(install);
+        using var sp = install.Build();
         var vm = await LoadedAccounts(sp);
         vm.AddCommand.Execute(null);
         var account = vm.Selected!;
@@ -129,7 +125,7 @@ public class WindowTests
     {
         using var install = new TestInstall();
         install.Write("CFLauncher/Launcher.ini", SettingsIni);
-        using (var sp = Build(install))
+        using (var sp = install.Build())
         {
             var vm = ActivatorUtilities.CreateInstance<SettingsViewModel>(sp);
             await vm.LoadAsync();
@@ -151,7 +147,7 @@ public class WindowTests
         var text = File.ReadAllText(Path.Combine(install.Launcher, "Launcher.ini"));
         Assert.Contains("VolumeLevel=0.5", text);
         Assert.Contains("Shader=Bloom", text);
-        using var sp2 = Build(install);
+        using var sp2 = install.Build();
         var again = ActivatorUtilities.CreateInstance<SettingsViewModel>(sp2);
         await again.LoadAsync();
         Assert.Equal((1, 1, 1, true, 1.25, "/backups"),
@@ -162,7 +158,7 @@ public class WindowTests
     public void Log_FilterNarrowsEntries_CopyTakesFiltered_ClearEmpties()
     {
         using var install = new TestInstall();
-        using var sp = Build(install);
+        using var sp = install.Build();
         var log = sp.GetRequiredService<ILogService>();
         log.Add("Update", "Download finished");
         log.Add("Network", "Server timeout");
