@@ -10,11 +10,6 @@ namespace GameLauncher.Tests;
 
 public class MainWindowTests
 {
-    private sealed class Progress : IProgress<UpdateProgress>
-    {
-        public void Report(UpdateProgress value) { }
-    }
-
     [Fact]
     public async Task ServerDown_SetsOfflineMode_RetryClearsIt_TitleBarCommandsOpenWindows()
     {
@@ -27,7 +22,7 @@ public class MainWindowTests
         TestServer.Down = true;
         try
         {
-            Assert.False(await vm.RunStartupUpdateAsync(new Progress()));
+            Assert.False(await vm.RunStartupUpdateAsync(new Progress<UpdateProgress>()));
         }
         finally
         {
@@ -37,7 +32,7 @@ public class MainWindowTests
         Assert.True(vm.StartSingleCommand.CanExecute(null));
         Assert.False(vm.StartMultiCommand.CanExecute(null));
 
-        Assert.True(await vm.RunStartupUpdateAsync(new Progress()));
+        Assert.True(await vm.RunStartupUpdateAsync(new Progress<UpdateProgress>()));
         Assert.False(vm.IsOfflineMode);
         Assert.True(vm.StartMultiCommand.CanExecute(null));
         Assert.False(vm.CancelUpdateCommand!.CanExecute(null));
@@ -59,7 +54,7 @@ public class MainWindowTests
         foreach (var n in new[] { "a", "b", "c" }) install.Publish($"files/{n}.dll", n);
         using var sp = install.Build(s => s.AddSingleton<ILauncherOptions>(new LauncherOptions(install.Launcher, Path.Combine(install.Launcher, "Launcher.ini"), 1)));
         var vm = ActivatorUtilities.CreateInstance<MainViewModel>(sp);
-        await vm.RunStartupUpdateAsync(new Progress());
+        await vm.RunStartupUpdateAsync(new Progress<UpdateProgress>());
         vm.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(vm.UpdateStatusText) && vm.UpdateStatusText.StartsWith("Updating")) vm.CancelUpdateCommand!.Execute(null);
