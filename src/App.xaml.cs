@@ -27,7 +27,7 @@ public partial class App : Application
     {
         base.OnStartup(e);
 
-        _singleInstance = new Mutex(true, @"Global\GameLauncher.SingleInstance", out var createdNew);
+        _singleInstance = new Mutex(true, ApplicationConstants.SingleInstanceMutexName, out var createdNew);
         if (!createdNew)
         {
             new LauncherAlreadyRunningDialog().ShowDialog();
@@ -53,12 +53,13 @@ public partial class App : Application
         var splash = new SplashWindow();
         splash.Show();
 
-        // Saved music settings from Launcher.ini apply before MainViewModel starts the music.
+        // Saved music and UI scale settings from Launcher.ini apply before MainViewModel starts the music.
         var options = Services.GetRequiredService<Services.Update.ILauncherOptions>();
         var settings = await Services.GetRequiredService<Services.ILauncherIniStore>().LoadAsync(options.IniPath);
         var music = Services.GetRequiredService<IMusicService>();
         music.Volume = settings.VolumeLevel;
         music.IsEnabled = settings.MusicEnabled != 0;
+        Services.GetRequiredService<Services.Ui.Settings.IUiSettings>().UiScale = settings.UiScale;
 
         var vm = Services.GetRequiredService<MainViewModel>();
         var selfUpdate = Services.GetRequiredService<ILauncherSelfUpdateService>();

@@ -96,6 +96,16 @@ namespace System.Windows.Threading
     }
 }
 
+namespace System.Windows.Input
+{
+    // WPF's requery event; an invalidation raises it at once instead of on the next dispatcher pass.
+    public static class CommandManager
+    {
+        public static event EventHandler? RequerySuggested;
+        public static void InvalidateRequerySuggested() => RequerySuggested?.Invoke(null, EventArgs.Empty);
+    }
+}
+
 namespace Microsoft.Win32
 {
     // WPF's file dialog, which MpidBackupService opens; a test sets the file it "picks".

@@ -48,6 +48,25 @@ public class WindowTests
     }
 
     [Fact]
+    public async Task Accounts_SelectingRequeriesMoveAndCopy_MoveToTopDisablesMoveUp()
+    {
+        using var install = new TestInstall();
+        using var sp = install.Build();
+        var vm = await LoadedAccounts(sp);
+        for (var i = 0; i < 3; i++) vm.AddCommand.Execute(null);
+        var requeried = 0;
+        EventHandler count = (_, _) => requeried++;
+        vm.MoveUpCommand.CanExecuteChanged += count;
+
+        vm.Selected = vm.Accounts[1];
+        vm.MoveUpCommand.CanExecuteChanged -= count;
+        Assert.True(requeried > 0);
+        Assert.True(vm.MoveUpCommand.CanExecute(null) && vm.MoveDownCommand.CanExecute(null) && vm.CopySelectedMpidCommand!.CanExecute(null));
+        vm.MoveUpCommand.Execute(null);
+        Assert.False(vm.MoveUpCommand.CanExecute(null));
+    }
+
+    [Fact]
     public async Task Accounts_ImportAdfAndFlidsIni_SkipsDuplicates()
     {
         using var install = new TestInstall();
@@ -152,6 +171,11 @@ public class WindowTests
         await again.LoadAsync();
         Assert.Equal((1, 1, 1, true, 1.25, "/backups"),
             (again.ActiveShader, again.ActiveHudOption, again.SelectedAspectRatio, again.WindowMode, again.Ui.UiScale, again.MpidBackupTargetPath));
+        // The main window scales by the same UI settings the slider and Reset change.
+        var mainUi = ActivatorUtilities.CreateInstance<MainViewModel>(sp2).Ui;
+        Assert.Equal(1.25, mainUi.UiScale);
+        again.ResetUiScaleCommand.Execute(null);
+        Assert.Equal(1.0, mainUi.UiScale);
     }
 
     [Fact]

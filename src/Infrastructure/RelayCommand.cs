@@ -1,6 +1,7 @@
 /*
  * ICommand implementations used by the view models: a synchronous and an asynchronous command, each
- * with an optional CanExecute predicate that is re-queried through RaiseCanExecuteChanged.
+ * with an optional CanExecute predicate. CanExecuteChanged follows WPF's CommandManager.RequerySuggested, so
+ * every raise, and WPF's own requery on input, re-checks every command's predicate.
  */
 using System.Windows.Input;
 
@@ -17,13 +18,17 @@ public class RelayCommand : ICommand
         _canExecute = canExecute;
     }
 
-    public event EventHandler? CanExecuteChanged;
+    public event EventHandler? CanExecuteChanged
+    {
+        add => CommandManager.RequerySuggested += value;
+        remove => CommandManager.RequerySuggested -= value;
+    }
 
     public bool CanExecute(object? parameter) => _canExecute?.Invoke(parameter) ?? true;
 
     public void Execute(object? parameter) => _execute(parameter);
 
-    public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+    public void RaiseCanExecuteChanged() => CommandManager.InvalidateRequerySuggested();
 }
 
 public class AsyncRelayCommand : ICommand
@@ -37,7 +42,11 @@ public class AsyncRelayCommand : ICommand
         _canExecute = canExecute;
     }
 
-    public event EventHandler? CanExecuteChanged;
+    public event EventHandler? CanExecuteChanged
+    {
+        add => CommandManager.RequerySuggested += value;
+        remove => CommandManager.RequerySuggested -= value;
+    }
 
     public bool CanExecute(object? parameter) => _canExecute?.Invoke(parameter) ?? true;
 
@@ -45,5 +54,5 @@ public class AsyncRelayCommand : ICommand
 
     public Task ExecuteAsync() => _execute();
 
-    public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+    public void RaiseCanExecuteChanged() => CommandManager.InvalidateRequerySuggested();
 }
