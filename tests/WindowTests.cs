@@ -134,6 +134,9 @@ public class WindowTests
         Hud=Classic
         Hud=Wide
 
+        [ParticleColors]
+        Color=Red|Previews/red.png
+
         [AspectRatios]
         AspectRatio=4:3
         AspectRatio=16:9
@@ -150,6 +153,7 @@ public class WindowTests
             await vm.LoadAsync();
             Assert.Equal(["Plain", "Bloom"], vm.ShaderNames);
             Assert.Equal(["Classic", "Wide"], vm.HudOptions.Select(o => o.Name));
+            Assert.Equal("Previews/red.png", vm.ParticleColorOptions.Single().PreviewResourcePath);
             Assert.Equal(0, vm.SelectedAspectRatio);
 
             vm.ActiveShader = 1;

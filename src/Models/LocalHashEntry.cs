@@ -10,6 +10,8 @@ public sealed record LocalHashEntry(string Hash, long Length, long LastWriteUtcT
 
 public sealed class LocalHashIndex
 {
+    // Required, so a file in another shape fails this one instead of loading as an empty map.
+    [System.Text.Json.Serialization.JsonRequired]
     public Dictionary<string, LocalHashEntryCompact> e { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 }
 

@@ -241,7 +241,9 @@ public class GameLaunchService : IGameLaunchService, IDisposable
                 .ConfigureAwait(false))
         {
             // This return, like the ones before it, happens before EXE2 is recorded, so no cleanup
-            // runs for it.
+            // runs for it; only the downloaded manifest stream is closed.
+            if (updateStream is not null)
+                await updateStream.DisposeAsync().ConfigureAwait(false);
             return false;
         }
 
@@ -1126,8 +1128,10 @@ public class GameLaunchService : IGameLaunchService, IDisposable
         }
         finally
         {
-            // Runs on every path out of the inner try, the rethrown cancellation included.
-            _processLock.Release();
+            // Runs on every path out of the inner try, the rethrown cancellation included. After
+            // Dispose the lock is already disposed and is not released.
+            if (!_disposed)
+                _processLock.Release();
         }
     }
 

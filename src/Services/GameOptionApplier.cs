@@ -107,6 +107,10 @@ public sealed class GameOptionApplier : IGameOptionApplier
                     _log.Debug($"Copied: {op.Source} → {op.Target}");
                 }
             }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
                 _log.LogError($"Option apply failed ({op.Source ?? "d"} → {op.Target}): {ex.Message}");

@@ -294,9 +294,9 @@ public sealed class LauncherIniStore : ILauncherIniStore
     }
 
     /// <summary>
-    /// Splits "name|preview" once, at the first '|'. Colour entries search embedded images under
-    /// Previews/Colors, while cursor and HUD entries use an explicit preview token or else search
-    /// under Previews/Cursors.
+    /// Splits "name|preview" once, at the first '|'. Every entry uses an explicit preview token;
+    /// without one, colour entries search embedded images under Previews/Colors and cursor and HUD
+    /// entries under Previews/Cursors.
     /// </summary>
     private static OptionItem ParseOptionItem(string raw, bool isColorEntry)
     {
@@ -306,9 +306,8 @@ public sealed class LauncherIniStore : ILauncherIniStore
 
         if (isColorEntry)
         {
-            var resolved = previewToken != null
-                ? null
-                : TryFindPreviewPathInAssembly(name, "Previews/Colors");
+            var resolved = previewToken
+                ?? TryFindPreviewPathInAssembly(name, "Previews/Colors");
             return new OptionItem { Name = name, PreviewResourcePath = resolved };
         }
 

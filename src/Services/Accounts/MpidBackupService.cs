@@ -40,7 +40,8 @@ public sealed class MpidBackupService : IMpidBackupService
     {
         try
         {
-            var settings = await _iniStore.LoadAsync(_options.IniPath, ct).ConfigureAwait(false);
+            // Resumes on the calling (UI) thread, which the file dialog below needs.
+            var settings = await _iniStore.LoadAsync(_options.IniPath, ct).ConfigureAwait(true);
             var targetDirectory = settings.MpidBackupTargetPath?.Trim();
 
             // The filter lists the two backup name patterns first and offers any JSON file as a
@@ -53,9 +54,9 @@ public sealed class MpidBackupService : IMpidBackupService
                 CheckFileExists = true
             };
 
-            // The configured folder seeds the dialog only when it exists; otherwise the dialog
-            // opens at its own default location.
-            if (!string.IsNullOrWhiteSpace(targetDirectory) && Directory.Exists(targetDirectory))
+            // The configured folder, with environment variables expanded as for backups, seeds the
+            // dialog only when it exists; otherwise the dialog opens at its own default location.
+            if (!string.IsNullOrWhiteSpace(targetDirectory) && Directory.Exists(Environment.ExpandEnvironmentVariables(targetDirectory)))
                 dialog.InitialDirectory = Path.GetFullPath(Environment.ExpandEnvironmentVariables(targetDirectory));
 
             // Cancelling the dialog returns false and leaves the accounts file untouched.

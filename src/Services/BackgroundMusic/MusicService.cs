@@ -142,10 +142,10 @@ public sealed class MusicService : IMusicService, IDisposable
             _disposed = true;
         }
 
-        var uiDispatcher = System.Windows.Application.Current?.Dispatcher;
-        // Teardown is queued on the application dispatcher; with no application, or one already
-        // shutting down, the player is left as it is.
-        if (uiDispatcher is not null && !uiDispatcher.HasShutdownStarted)
+        var uiDispatcher = _playerDispatcher;
+        // Teardown is queued on the dispatcher that owns the player; once it is shutting down, the
+        // player is left as it is.
+        if (!uiDispatcher.HasShutdownStarted)
         {
             _ = uiDispatcher.BeginInvoke(() =>
             {

@@ -202,7 +202,7 @@ namespace GameLauncher.Services.Hashing
                 {
                     // Second shape: the public entry map serialised directly.
                     var dictPublic = JsonSerializer.Deserialize<ConcurrentDictionary<string, LocalHashEntry>>(unprotected, JsonOpts);
-                    if (dictPublic != null) return dictPublic;
+                    if (dictPublic != null) return new(dictPublic, StringComparer.OrdinalIgnoreCase);
                 }
                 catch { /* ignore & fallback */ }
 

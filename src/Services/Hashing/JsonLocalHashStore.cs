@@ -93,7 +93,7 @@ namespace GameLauncher.Services.Hashing
                     var rich = JsonSerializer.Deserialize<ConcurrentDictionary<string, LocalHashEntry>>(txt);
                     if (rich is not null)
                     {
-                        return rich;
+                        return new(rich, StringComparer.OrdinalIgnoreCase);
                     }
                 }
                 catch (JsonException)

@@ -134,6 +134,8 @@ public static class AspectRatioScriptSync
                 continue;
 
             var targetFile = Path.Combine(targetDir, relative);
+            // Installed scripts are often read-only; the bit is cleared so they can be overwritten.
+            FileHelper.EnsureWritable(targetFile);
             await using var source = new FileStream(
                 file,
                 FileMode.Open,

@@ -72,7 +72,7 @@ namespace GameLauncher.Services.Ui
             };
 
             win.ShowInTaskbar = true;
-            win.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            win.WindowStartupLocation = WindowStartupLocation.CenterScreen;
             win.Show();
         }
     }

@@ -42,7 +42,7 @@ namespace GameLauncher.Services.Ui
 
             _processingTask = Task.Factory.StartNew(
                 ProcessChannelAsync,
-                TaskCreationOptions.LongRunning);
+                TaskCreationOptions.LongRunning).Unwrap();
         }
 
         private static Dispatcher? Ui => Application.Current?.Dispatcher;
@@ -59,9 +59,8 @@ namespace GameLauncher.Services.Ui
             {
                 lock (_lockObject)
                 {
-                    // A batch containing a clear marker is emptied first and then filled. Entries
-                    // queued just before Clear, if they land in the same batch, therefore survive
-                    // the clear.
+                    // A batch containing a clear marker is emptied first and then filled; the marker
+                    // clears again at its place, so entries queued before Clear do not survive it.
                     if (batch.Any(e => e.Category == "__CLEAR__"))
                     {
                         _entries.Clear();
@@ -71,6 +70,8 @@ namespace GameLauncher.Services.Ui
                     {
                         if (entry.Category != "__CLEAR__")
                             _entries.Add(entry);
+                        else
+                            _entries.Clear();
                     }
                 }
             }, DispatcherPriority.Background);
