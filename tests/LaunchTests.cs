@@ -92,10 +92,13 @@ public class LaunchTests
         install.Publish("update.dat", $"""
             [UpdateLauncher]
             readme.txt|files/readme.txt|{TestInstall.Md5("v2")}
+            sub/readme.txt|files/sub/readme.txt|{TestInstall.Md5("v2 sub")}
             d|old.txt
             """);
         install.Publish("files/readme.txt", "v2");
+        install.Publish("files/sub/readme.txt", "v2 sub");
         install.Write("CFLauncher/readme.txt", "v1");
+        install.Write("CFLauncher/old.txt", "old");
         var tmp = Directory.CreateDirectory(Path.Combine(install.Root, "tmp")).FullName;
         using var sp = install.Build(s => s.AddSingleton<ILauncherSelfUpdateService>(p =>
             ActivatorUtilities.CreateInstance<LauncherSelfUpdateService>(p, Path.Combine(install.Launcher, "GameLauncher.exe"))));
@@ -106,6 +109,8 @@ public class LaunchTests
         var staging = Path.Combine(install.Launcher, ".update_staging");
         Assert.Equal("v2", File.ReadAllText(Path.Combine(staging, "readme.txt")));
         Assert.Equal("readme.txt", File.ReadAllText(Path.Combine(staging, "readme.txt.target")));
+        Assert.Equal("v2 sub", File.ReadAllText(Path.Combine(staging, "sub_readme.txt")));
+        Assert.Equal("sub/readme.txt", File.ReadAllText(Path.Combine(staging, "sub_readme.txt.target")));
         var vm = ActivatorUtilities.CreateInstance<MainViewModel>(sp);
         vm.LauncherUpdatePending = await self.CheckForPendingUpdatesAsync();
         Assert.True(vm.RestartLauncherCommand!.CanExecute(null));
@@ -123,14 +128,18 @@ public class LaunchTests
     }
 
     [Fact]
-    public async Task LauncherUpdate_DeleteLineAlone_IsNoUpdate()
+    public async Task LauncherUpdate_DeleteLine_IsAnUpdateOnlyWhileItsTargetExists()
     {
         using var install = new TestInstall();
         install.Publish("update.dat", "[UpdateLauncher]\nd|old.txt\n");
         using var sp = install.Build(s => s.AddSingleton<ILauncherSelfUpdateService>(p =>
             ActivatorUtilities.CreateInstance<LauncherSelfUpdateService>(p, Path.Combine(install.Launcher, "GameLauncher.exe"))));
+        var self = sp.GetRequiredService<ILauncherSelfUpdateService>();
 
-        Assert.False(await sp.GetRequiredService<ILauncherSelfUpdateService>().CheckForAvailableUpdatesAsync());
+        Assert.False(await self.CheckForAvailableUpdatesAsync());
+        Assert.False(await self.DownloadLauncherUpdatesAsync());
+        install.Write("CFLauncher/old.txt", "old");
+        Assert.True(await self.CheckForAvailableUpdatesAsync());
     }
 
     [Fact]

@@ -71,7 +71,9 @@ public class HttpUpdateSource : IUpdateSource, IDisposable
         await _cacheLock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            var needsRefresh = _updateDatCache == null
+            // Read once, so an InvalidateCache from another thread cannot null it under this call.
+            var cached = _updateDatCache;
+            var needsRefresh = cached == null
                 || Environment.TickCount64 - _lastFetchTick > CacheDurationMs;
 
             if (needsRefresh)
@@ -83,13 +85,13 @@ public class HttpUpdateSource : IUpdateSource, IDisposable
                 response.EnsureSuccessStatusCode();
                 // HttpClient already decompresses transparently via SocketsHttpHandler
                 var buffer = await response.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false);
-                _updateDatCache = buffer;
+                _updateDatCache = cached = buffer;
                 _lastFetchTick = Environment.TickCount64;
             }
 
             // writable: false stops callers from changing the shared cached array through their
             // stream.
-            return new MemoryStream(_updateDatCache!, writable: false);
+            return new MemoryStream(cached!, writable: false);
         }
         finally
         {

@@ -710,7 +710,11 @@ namespace GameLauncher.Services.Update
                     if (!serverReachable)
                     {
                         _log.LogError("Update server is not reachable. Aborting download.");
-                        return;
+                        // The deletions done so far stay out of the cache, and the failure is shown.
+                        foreach (var k in cacheRemovals) cache.TryRemove(k, out _);
+                        await _store.SaveAsync(cache).ConfigureAwait(false);
+                        progress.Report(new UpdateProgress(plan.TotalCount, processed, "Update server is not reachable."));
+                        throw new HttpRequestException("Update server is not reachable.");
                     }
 
                     var maxConcurrent = Math.Max(1, Math.Min(_options.MaxParallelDownloads, 8)); // Limit to 8 parallel downloads
@@ -786,7 +790,7 @@ namespace GameLauncher.Services.Update
                                 {
                                     cacheRemovals.Add(key); // no cache for INI / ALWAYS
                                 }
-                                _log.Debug("Downloaded: → '" + Path.GetFullPath(key) + "'");
+                                _log.Debug("Downloaded: → '" + item.TargetPath + "'");
                             }
                             catch (Exception ex)
                             {

@@ -287,13 +287,13 @@ public class HttpFileDownloader : IFileDownloader, IDisposable
             .SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct)
             .ConfigureAwait(false);
 
-        // This exception is built without a StatusCode, so IsRetryableException treats it like a
-        // connection failure and the download is attempted again.
+        // This exception carries its StatusCode, so IsRetryableException treats it as permanent
+        // and the download is not attempted again.
         if (resp.StatusCode == HttpStatusCode.Ambiguous)
         {
             var fileName = Path.GetFileName(tempPath);
             throw new HttpRequestException(
-                $"HTTP 300 Multiple Choices for {fileName}. File skipped for download.");
+                $"HTTP 300 Multiple Choices for {fileName}. File not downloaded.", null, resp.StatusCode);
         }
 
         // Other non-success codes throw an HttpRequestException carrying the status code, which

@@ -278,9 +278,11 @@ namespace GameLauncher.Services.Update.LauncherUpdate
                 {
                     ct.ThrowIfCancellationRequested();
 
-                    // A delete line alone is applied with the next update; it does not make one.
+                    // A delete line counts as an update only while its target still exists.
                     if (file.IsDelete)
                     {
+                        if (TryGetLauncherPath(file.Target, out var deletePath) && File.Exists(deletePath))
+                            return true;
                         continue;
                     }
 
@@ -341,6 +343,8 @@ namespace GameLauncher.Services.Update.LauncherUpdate
 
                 var batchContent = new StringBuilder(2048);
                 batchContent.AppendLine("@echo off");
+                // The script is written as UTF-8, so cmd reads it in that code page.
+                batchContent.AppendLine("chcp 65001 >nul");
                 batchContent.AppendLine("echo Stand by, Commander! The launcher is updating itself.");
                 batchContent.AppendLine("timeout /t 2 /nobreak >nul");
                 batchContent.AppendLine();
@@ -503,7 +507,9 @@ namespace GameLauncher.Services.Update.LauncherUpdate
 
                     if (file.IsDelete)
                     {
-                        filesToDelete.Add(file);
+                        // A target that is already gone needs no delete marker.
+                        if (File.Exists(fullPath))
+                            filesToDelete.Add(file);
                         continue;
                     }
                     var needsUpdate = true;
@@ -555,7 +561,9 @@ namespace GameLauncher.Services.Update.LauncherUpdate
                 // Process delete operations first
                 foreach (var file in filesToDelete)
                 {
-                    var fileName = Path.GetFileName(file.Target);
+                    // The whole target path, flattened, names the marker, so same-named files in
+                    // different folders keep their own markers.
+                    var fileName = file.Target.Replace('/', '_').Replace('\\', '_');
                     var deleteMarker = _updateStagingPath + Path.DirectorySeparatorChar + fileName + ".delete";
                     
                     await GameLauncher.Services.Helpers.FileHelper.SafeWriteAllTextAsync(deleteMarker, file.Target, ct).ConfigureAwait(false);
@@ -567,8 +575,9 @@ namespace GameLauncher.Services.Update.LauncherUpdate
                 // Download files to staging directory
                 foreach (var file in filesToDownload)
                 {
-                    // Get filename from Target path
-                    var fileName = Path.GetFileName(file.Target);
+                    // Staging name from the whole target path, flattened, so same-named files in
+                    // different folders do not overwrite each other
+                    var fileName = file.Target.Replace('/', '_').Replace('\\', '_');
                     var stagingFile = _updateStagingPath + Path.DirectorySeparatorChar + fileName;
                     var tmp = stagingFile + ".tmp";
 
