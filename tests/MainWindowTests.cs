@@ -66,6 +66,15 @@ public class MainWindowTests
         Assert.False(vm.IsUpdateInProgress);
         Assert.Equal(2, new[] { "a", "b", "c" }.Count(n => !File.Exists(Path.Combine(install.Root, "EXE", n + ".dll"))));
         Assert.False(File.Exists(Path.Combine(install.Root, "standin-game.log")));
+
+        // A cancel while the plan is still being built ends the run the same way.
+        vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(vm.UpdateStatusText) && vm.UpdateStatusText.StartsWith("Plotting")) vm.CancelUpdateCommand!.Execute(null);
+        };
+        await ((Infrastructure.AsyncRelayCommand)vm.StartMultiCommand).ExecuteAsync();
+        Assert.Equal("Abort sequence initiated. Returning to base...", vm.UpdateStatusText);
+        Assert.False(vm.IsUpdateInProgress);
     }
 
     [Theory]

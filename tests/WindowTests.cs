@@ -156,8 +156,11 @@ public class WindowTests
             Assert.Equal("Previews/red.png", vm.ParticleColorOptions.Single().PreviewResourcePath);
             Assert.Equal(0, vm.SelectedAspectRatio);
 
+            var changed = new List<string?>();
+            vm.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
             vm.ActiveShader = 1;
             vm.ActiveHudOption = 1;
+            Assert.Contains(nameof(vm.SelectedHudOption), changed);
             vm.SelectedAspectRatio = 1;
             vm.WindowMode = true;
             vm.MusicVolume = 0.5;
@@ -197,6 +200,9 @@ public class WindowTests
         vm.CopyLogsCommand.Execute(null);
         Assert.EndsWith("Network: Server timeout" + Environment.NewLine, Clipboard.Text);
         Assert.DoesNotContain("Update", Clipboard.Text);
+
+        vm.FilterText = "update";
+        Assert.Equal("Download finished", vm.SelectedLog?.Message);
 
         vm.FilterText = "";
         Assert.Equal(2, vm.LogsView.Cast<LogEntry>().Count());

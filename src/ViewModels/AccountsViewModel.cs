@@ -471,6 +471,10 @@ public sealed class AccountsViewModel : ViewModelBase
                 catch
                 {
                 }
+                finally
+                {
+                    p.Dispose();
+                }
             }
         }
         catch
@@ -913,6 +917,9 @@ public sealed class AccountsViewModel : ViewModelBase
         catch (Exception ex)
         {
             _logs.LogError($"Loading accounts failed: {ex.Message}");
+            // The handler detached above is attached again (once), so later edits still count.
+            Accounts.CollectionChanged -= OnAccountsCollectionChanged;
+            Accounts.CollectionChanged += OnAccountsCollectionChanged;
             System.Windows.MessageBox.Show(
                 $"Critical system failure! Unable to retrieve pilot records from the neural net:\n\n{ex.Message}\n\nContact your nearest Liberty Navy technical officer for assistance.",
                 "Data Retrieval Error",

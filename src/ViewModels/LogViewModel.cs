@@ -171,9 +171,8 @@ public class LogViewModel : ViewModelBase
             return;
         }
 
-        // Takes the newest entry of the full log, not of the filtered view, or null when the log
-        // is empty.
-        SelectedLog = _logs.Entries.Count > 0 ? _logs.Entries[^1] : null;
+        // Takes the newest entry the filtered view shows, or null when it shows none.
+        SelectedLog = LogsView.Cast<LogEntry>().LastOrDefault();
     }
 
     /// <summary>

@@ -534,33 +534,35 @@ public class MainViewModel : ViewModelBase, IDisposable
         // Setting this disables both start commands and enables cancel for the rest of the run.
         IsUpdateInProgress = true;
 
-        UpdatePlan updatePlan;
-        if (IsOfflineMode)
-        {
-            _logs.LogInfo("Offline mode active: skipping update check, launching without update.");
-            // Offline starts use an empty plan, and since the prompt is skipped when offline, they
-            // go straight to launching.
-            updatePlan = new UpdatePlan { Items = [] };
-        }
-        else
-        {
-            try
-            {
-                updatePlan = await _updateCoordinator.BuildPlanAsync(token);
-            }
-            catch (HttpRequestException ex)
-            {
-                // An unreachable server switches to offline mode, which resets the update client
-                // and disables multiplayer; the requested launch then continues with the offline
-                // flag set.
-                _logs.LogWarning("Update server unreachable, switching to offline mode: " + ex.Message);
-                IsOfflineMode = true;
-                updatePlan = new UpdatePlan { Items = [] };
-            }
-        }
-
+        // The plan is built inside the try, so a cancel or failure while building it also ends
+        // in the handlers and the finally below.
         try
         {
+            UpdatePlan updatePlan;
+            if (IsOfflineMode)
+            {
+                _logs.LogInfo("Offline mode active: skipping update check, launching without update.");
+                // Offline starts use an empty plan, and since the prompt is skipped when offline, they
+                // go straight to launching.
+                updatePlan = new UpdatePlan { Items = [] };
+            }
+            else
+            {
+                try
+                {
+                    updatePlan = await _updateCoordinator.BuildPlanAsync(token);
+                }
+                catch (HttpRequestException ex)
+                {
+                    // An unreachable server switches to offline mode, which resets the update client
+                    // and disables multiplayer; the requested launch then continues with the offline
+                    // flag set.
+                    _logs.LogWarning("Update server unreachable, switching to offline mode: " + ex.Message);
+                    IsOfflineMode = true;
+                    updatePlan = new UpdatePlan { Items = [] };
+                }
+            }
+
             var decision = UpdatePromptDecision.WithUpdate;
             // Only single player passes a prompt, and it is never shown when offline; without a
             // prompt the decision stays WithUpdate.

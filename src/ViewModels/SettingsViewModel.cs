@@ -110,6 +110,7 @@ public sealed class SettingsViewModel : ViewModelBase, IDisposable
             // again does not save. The discarded task logs its own failures.
             if (SetProperty(ref _activeHud, value, nameof(ActiveHudOption)) && !_isLoading)
                 _ = AutoSaveAsync();
+            OnPropertyChanged(nameof(SelectedHudOption));
         }
     }
 
@@ -120,6 +121,7 @@ public sealed class SettingsViewModel : ViewModelBase, IDisposable
         {
             if (SetProperty(ref _activeCursor, value, nameof(ActiveMouseCursor)) && !_isLoading)
                 _ = AutoSaveAsync();
+            OnPropertyChanged(nameof(SelectedMouseCursorOption));
         }
     }
 
@@ -130,6 +132,7 @@ public sealed class SettingsViewModel : ViewModelBase, IDisposable
         {
             if (SetProperty(ref _activeColor, value, nameof(ActiveParticleColor)) && !_isLoading)
                 _ = AutoSaveAsync();
+            OnPropertyChanged(nameof(SelectedParticleColorOption));
         }
     }
 

@@ -52,7 +52,8 @@ namespace GameLauncher.Views
         private bool _isReconnecting;
         /// <summary>
         /// Set before the first await in InitializeWebViewAsync, so a second call made while the
-        /// first is pending returns at once. It stays true even if initialization throws.
+        /// first is pending returns at once. It is cleared again if initialization fails before a
+        /// browser core exists.
         /// </summary>
         private bool _webViewInitialized;
 
@@ -127,8 +128,9 @@ namespace GameLauncher.Views
             catch (Exception ex)
             {
                 // Not rethrown, so OnLoaded still goes on to network monitoring and the startup
-                // update.
+                // update. Without a browser core the flag is cleared, so a reconnect tries again.
                 LogError($"WebView2 init failed: {ex}");
+                _webViewInitialized = MainWebView.CoreWebView2 is not null;
             }
         }
 
@@ -290,38 +292,43 @@ namespace GameLauncher.Views
             //if the connection to remote servers is lost while being in offline mode,
             // we update all the components from scratch to avoid eventual fancy creeps
             _isReconnecting = true;
-
-            // Clean up any ongoing operations
-            if (vm.CanCancelUpdate)
-                vm.CancelUpdateCommand.Execute(null);
-
-            // Final UI Cleanup before restart
-            LoadingOverlay.Visibility = Visibility.Visible;
-            LoadingOverlay.Opacity = 1;
-            MainWebView.Visibility = Visibility.Hidden;
-
-            // Standard Progress Setup
-            var progress = new Progress<UpdateProgress>(OnUpdateProgress);
-
-            // Run the standard startup update sequence
-            var success = await vm.RunStartupUpdateAsync(progress);
-
-            if (success)
+            // Cleared in finally, so a failed reconnect does not block every later one.
+            try
             {
-                // Reset before navigating so that both navigation handlers treat this load as the
-                // first.
-                _firstNav = true;
-                if (_webViewInitialized)
-                    MainWebView.CoreWebView2.Navigate("https://launcher.example/DE/CFupdates20/");
+                // Clean up any ongoing operations
+                if (vm.CanCancelUpdate)
+                    vm.CancelUpdateCommand.Execute(null);
+
+                // Final UI Cleanup before restart
+                LoadingOverlay.Visibility = Visibility.Visible;
+                LoadingOverlay.Opacity = 1;
+                MainWebView.Visibility = Visibility.Hidden;
+
+                // Standard Progress Setup
+                var progress = new Progress<UpdateProgress>(OnUpdateProgress);
+
+                // Run the standard startup update sequence
+                var success = await vm.RunStartupUpdateAsync(progress);
+
+                if (success)
+                {
+                    // Reset before navigating so that both navigation handlers treat this load as the
+                    // first.
+                    _firstNav = true;
+                    if (_webViewInitialized)
+                        MainWebView.CoreWebView2.Navigate("https://launcher.example/DE/CFupdates20/");
+                    else
+                        await InitializeWebViewAsync();
+                }
                 else
-                    await InitializeWebViewAsync();
+                {
+                    LoadingOverlay.Visibility = Visibility.Hidden; // show offline UI
+                }
             }
-            else
+            finally
             {
-                LoadingOverlay.Visibility = Visibility.Hidden; // show offline UI
+                _isReconnecting = false;
             }
-
-            _isReconnecting = false;
         }
 
         /// <summary>
