@@ -440,11 +440,8 @@ public sealed class SettingsViewModel : ViewModelBase, IDisposable
                         _isLoading = oldLoading;
                     }
 
-                    // The setters notify only the index properties. The derived selections and the
-                    // availability flags are therefore notified here, after the lists are filled.
-                    OnPropertyChanged(nameof(SelectedParticleColorOption));
-                    OnPropertyChanged(nameof(SelectedMouseCursorOption));
-                    OnPropertyChanged(nameof(SelectedHudOption));
+                    // The setters notify the index properties and their selections. The availability
+                    // flags are notified here, after the lists are filled.
                     OnPropertyChanged(nameof(HasHudOptions));
                     OnPropertyChanged(nameof(HasAspectRatioOptions));
                     // Assigned last, so saving stays disabled if any step above throws.

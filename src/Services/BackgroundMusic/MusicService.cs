@@ -142,12 +142,11 @@ public sealed class MusicService : IMusicService, IDisposable
             _disposed = true;
         }
 
-        var uiDispatcher = _playerDispatcher;
         // Teardown is queued on the dispatcher that owns the player; once it is shutting down, the
         // player is left as it is.
-        if (!uiDispatcher.HasShutdownStarted)
+        if (!_playerDispatcher.HasShutdownStarted)
         {
-            _ = uiDispatcher.BeginInvoke(() =>
+            _ = _playerDispatcher.BeginInvoke(() =>
             {
                 try
                 {

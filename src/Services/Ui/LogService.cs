@@ -59,13 +59,8 @@ namespace GameLauncher.Services.Ui
             {
                 lock (_lockObject)
                 {
-                    // A batch containing a clear marker is emptied first and then filled; the marker
-                    // clears again at its place, so entries queued before Clear do not survive it.
-                    if (batch.Any(e => e.Category == "__CLEAR__"))
-                    {
-                        _entries.Clear();
-                    }
-
+                    // A clear marker empties the list at its place in the batch, so entries queued
+                    // before Clear do not survive it and those queued after it do.
                     foreach (var entry in batch)
                     {
                         if (entry.Category != "__CLEAR__")

@@ -61,6 +61,13 @@ namespace GameLauncher.Services.Update.LauncherUpdate
             => value.IndexOfAny(BatchUnsafeChars) < 0;
 
         /// <summary>
+        /// Names a staged file or marker by its whole target path, flattened, so same-named files in
+        /// different folders do not overwrite each other.
+        /// </summary>
+        private static string StagingName(string target)
+            => target.Replace('/', '_').Replace('\\', '_');
+
+        /// <summary>
         /// Resolves a manifest-relative path against the launcher root; returns false if it lies outside the root.
         /// </summary>
         private bool TryGetLauncherPath(string relativePath, out string fullPath)
@@ -561,9 +568,7 @@ namespace GameLauncher.Services.Update.LauncherUpdate
                 // Process delete operations first
                 foreach (var file in filesToDelete)
                 {
-                    // The whole target path, flattened, names the marker, so same-named files in
-                    // different folders keep their own markers.
-                    var fileName = file.Target.Replace('/', '_').Replace('\\', '_');
+                    var fileName = StagingName(file.Target);
                     var deleteMarker = _updateStagingPath + Path.DirectorySeparatorChar + fileName + ".delete";
                     
                     await GameLauncher.Services.Helpers.FileHelper.SafeWriteAllTextAsync(deleteMarker, file.Target, ct).ConfigureAwait(false);
@@ -575,9 +580,7 @@ namespace GameLauncher.Services.Update.LauncherUpdate
                 // Download files to staging directory
                 foreach (var file in filesToDownload)
                 {
-                    // Staging name from the whole target path, flattened, so same-named files in
-                    // different folders do not overwrite each other
-                    var fileName = file.Target.Replace('/', '_').Replace('\\', '_');
+                    var fileName = StagingName(file.Target);
                     var stagingFile = _updateStagingPath + Path.DirectorySeparatorChar + fileName;
                     var tmp = stagingFile + ".tmp";
 
