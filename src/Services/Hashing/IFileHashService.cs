@@ -22,5 +22,5 @@ public interface IFileHashService
     Task<Dictionary<string, string>> ComputeBatchAsync(
         IEnumerable<string> paths,
         CancellationToken ct,
-        IProgress<(string Path, string Md5)> itemProgress = null);
+        IProgress<(string Path, string Hash)> itemProgress = null);
 }

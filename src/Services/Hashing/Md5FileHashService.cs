@@ -117,12 +117,12 @@ namespace GameLauncher.Services.Hashing
         public Task<Dictionary<string, string>> ComputeBatchAsync(IEnumerable<string> paths, CancellationToken ct, IProgress<int>? progress = null)
             => ComputeBatchCoreAsync(paths, onItem: null, onCount: progress, ct);
 
-        public Task<Dictionary<string, string>> ComputeBatchAsync(IEnumerable<string> paths, CancellationToken ct, IProgress<(string Path, string Md5)>? itemProgress = null)
+        public Task<Dictionary<string, string>> ComputeBatchAsync(IEnumerable<string> paths, CancellationToken ct, IProgress<(string Path, string Hash)>? itemProgress = null)
             => ComputeBatchCoreAsync(paths, onItem: itemProgress, onCount: null, ct);
 
         private async Task<Dictionary<string, string>> ComputeBatchCoreAsync(
             IEnumerable<string> paths,
-            IProgress<(string Path, string Md5)>? onItem,
+            IProgress<(string Path, string Hash)>? onItem,
             IProgress<int>? onCount,
             CancellationToken ct)
         {

@@ -54,14 +54,14 @@ namespace GameLauncher.Services.Hashing
         public Task<Dictionary<string, string>> ComputeBatchAsync(IEnumerable<string> paths, CancellationToken ct, IProgress<int>? progress = null)
             => ComputeBatchCoreAsync(paths, onCount: progress, ct);
 
-        public Task<Dictionary<string, string>> ComputeBatchAsync(IEnumerable<string> paths, CancellationToken ct, IProgress<(string Path, string Md5)>? itemProgress = null)
+        public Task<Dictionary<string, string>> ComputeBatchAsync(IEnumerable<string> paths, CancellationToken ct, IProgress<(string Path, string Hash)>? itemProgress = null)
             => ComputeBatchCoreAsync(paths, onCount: null, ct, onItem: itemProgress);
 
         private async Task<Dictionary<string, string>> ComputeBatchCoreAsync(
             IEnumerable<string> paths,
             IProgress<int>? onCount,
             CancellationToken ct,
-            IProgress<(string Path, string Md5)>? onItem = null)
+            IProgress<(string Path, string Hash)>? onItem = null)
         {
             // An array argument is used as it is rather than copied.
             var pathArray = paths as string[] ?? paths.ToArray();
