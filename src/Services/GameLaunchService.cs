@@ -1171,7 +1171,7 @@ public class GameLaunchService : IGameLaunchService, IDisposable
                         var delayMs = Math.Max(1, baseMs + jitter);
 
                         // The denominator counts the four retries, not the five attempts.
-                        _log.LogWarning($"Cleanup retry {attempt + 1}/{4}: {ex.GetType().Name} – {ex.Message} (retrying in {delayMs} ms)");
+                        _log.LogWarning($"Cleanup retry {attempt + 1}/4: {ex.GetType().Name} – {ex.Message} (retrying in {delayMs} ms)");
                         await Task.Delay(delayMs, ct).ConfigureAwait(false);
                     }
                     catch (Exception ex)
@@ -1187,7 +1187,7 @@ public class GameLaunchService : IGameLaunchService, IDisposable
                 // unsuccessful run ends with this warning.
                 if (!deleted)
                 {
-                    _log.LogWarning($"Cleanup failed after {5} attempts: Directory could not be deleted.");
+                    _log.LogWarning("Cleanup failed after 5 attempts: Directory could not be deleted.");
                 }
             }
         }

@@ -366,36 +366,31 @@ public sealed class LauncherIniStore : ILauncherIniStore
         var shaderSec = GetSec(sections, "Shaders");
         foreach (var entry in EnumEntries(shaderSec, "Shader"))
         {
-            var val = entry.Value;
-            s.ShaderNames.Add(val);
+            s.ShaderNames.Add(entry.Value);
         }
 
         var colorSec = GetSec(sections, "ParticleColors");
         foreach (var entry in EnumEntries(colorSec, "Color"))
         {
-            var val = entry.Value;
-            s.ParticleColorOptions.Add(ParseOptionItem(val, isColorEntry: true));
+            s.ParticleColorOptions.Add(ParseOptionItem(entry.Value, isColorEntry: true));
         }
 
         var cursorSec = GetSec(sections, "MouseCursors");
         foreach (var entry in EnumEntries(cursorSec, "Cursor"))
         {
-            var val = entry.Value;
-            s.MouseCursorOptions.Add(ParseOptionItem(val, isColorEntry: false));
+            s.MouseCursorOptions.Add(ParseOptionItem(entry.Value, isColorEntry: false));
         }
 
         var hudSec = GetSec(sections, "HudOptions");
         foreach (var entry in EnumEntries(hudSec, "Hud"))
         {
-            var val = entry.Value;
-            s.HudOptions.Add(ParseOptionItem(val, isColorEntry: false));
+            s.HudOptions.Add(ParseOptionItem(entry.Value, isColorEntry: false));
         }
 
         var aspectSec = GetSec(sections, "AspectRatios");
         foreach (var entry in EnumEntries(aspectSec, "AspectRatio"))
         {
-            var val = entry.Value;
-            s.AspectRatioOptions.Add(val);
+            s.AspectRatioOptions.Add(entry.Value);
         }
 
         // Reads the section named after an option as its file operations, one per key of the form

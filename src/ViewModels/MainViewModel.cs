@@ -568,8 +568,7 @@ public class MainViewModel : ViewModelBase, IDisposable
             // prompt the decision stays WithUpdate.
             if (preUpdatePrompt is not null && !IsOfflineMode)
             {
-                var result = await preUpdatePrompt(updatePlan, token);
-                decision = result;
+                decision = await preUpdatePrompt(updatePlan, token);
             }
 
             // Example: a single-player plan with 12 items and a yes answer sets the total to 12

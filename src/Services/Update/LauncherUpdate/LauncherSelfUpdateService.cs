@@ -174,8 +174,7 @@ namespace GameLauncher.Services.Update.LauncherUpdate
             {
                 try
                 {
-                    var content = await File.ReadAllTextAsync(deleteFile, ct).ConfigureAwait(false);
-                    var targetRelativePath = content;
+                    var targetRelativePath = await File.ReadAllTextAsync(deleteFile, ct).ConfigureAwait(false);
                     if (string.IsNullOrWhiteSpace(targetRelativePath))
                     {
                         orphanedFiles.Add(deleteFile);
