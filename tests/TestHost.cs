@@ -30,6 +30,7 @@ namespace System.Windows
     public enum MessageBoxButton { OK, OKCancel, YesNoCancel = 3, YesNo }
     public enum MessageBoxImage { None, Error = 16, Warning = 48, Information = 64 }
     public enum MessageBoxResult { None, OK, Cancel, Yes = 6, No }
+    public readonly record struct CornerRadius(double UniformRadius);
 
     public static class MessageBox
     {

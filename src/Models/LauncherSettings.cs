@@ -2,6 +2,8 @@
  * Holds the user's launcher settings as plain properties with defaults, loaded and saved through
  * ILauncherIniStore.
  */
+using GameLauncher.Constants;
+
 namespace GameLauncher.Models;
 
 public class LauncherSettings
@@ -41,8 +43,8 @@ public class LauncherSettings
     public int AdjDesktopRes { get; set; } = 1;
     public int UseLowRes { get; set; }
     public int Version { get; set; }
-    public double UiScale { get; set; } = 1.0;
-    public double VolumeLevel { get; set; } = 0.035;
+    public double UiScale { get; set; } = UiConstants.DefaultUiScale;
+    public double VolumeLevel { get; set; } = UiConstants.DefaultMusicVolume;
     public int MusicEnabled { get; set; } = 1;
     public int? AspectRatio { get; set; }
     public List<string> ShaderNames { get; } = [];

@@ -19,6 +19,7 @@ using System.Text;
 using System.Text.Json.Serialization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using GameLauncher.Constants;
 using GameLauncher.Services;
 using GameLauncher.Services.Ui;
 using GameLauncher.Services.Update;
@@ -63,8 +64,8 @@ public sealed class LauncherIniStore : ILauncherIniStore
             AdjDesktopRes = 1,
             UseLowRes = 0,
             Version = 0,
-            UiScale = 1.0,
-            VolumeLevel = 0.035,
+            UiScale = UiConstants.DefaultUiScale,
+            VolumeLevel = UiConstants.DefaultMusicVolume,
             MusicEnabled = 1,
             MpidBackupEnabled = 0,
             MpidBackupTargetPath = ""
@@ -354,8 +355,8 @@ public sealed class LauncherIniStore : ILauncherIniStore
         s.Version = GetInt(general, nameof(LauncherSettings.Version), 0);
         // Out-of-range values are pulled into bounds, not rejected: UiScale 2.0 loads as 1.5 and
         // VolumeLevel -0.2 loads as 0.0.
-        s.UiScale = Math.Clamp(GetDouble(general, nameof(LauncherSettings.UiScale), 1.0), 1.0, 1.5);
-        s.VolumeLevel = Math.Clamp(GetDouble(general, nameof(LauncherSettings.VolumeLevel), 0.035), 0.0, 1.0);
+        s.UiScale = Math.Clamp(GetDouble(general, nameof(LauncherSettings.UiScale), UiConstants.DefaultUiScale), UiConstants.MinUiScale, UiConstants.MaxUiScale);
+        s.VolumeLevel = Math.Clamp(GetDouble(general, nameof(LauncherSettings.VolumeLevel), UiConstants.DefaultMusicVolume), UiConstants.MinMusicVolume, UiConstants.MaxMusicVolume);
         s.MusicEnabled = GetInt(general, nameof(LauncherSettings.MusicEnabled), 1);
         s.MpidBackupEnabled = GetInt(general, nameof(LauncherSettings.MpidBackupEnabled), 0);
         s.MpidBackupTargetPath = GetString(general, nameof(LauncherSettings.MpidBackupTargetPath), "");
@@ -482,9 +483,9 @@ public sealed class LauncherIniStore : ILauncherIniStore
         // then swaps it in using a .bak path, and the .bak is removed afterwards.
         var tmp = path + ".tmp";
         var backup = path + ".bak";
-        await using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 16 * 1024,
+        await using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, FileConstants.SixteenKilobytesBufferSize,
                          FileOptions.Asynchronous | FileOptions.WriteThrough))
-        await using (var writer = new StreamWriter(fs, bufferSize: 16 * 1024))
+        await using (var writer = new StreamWriter(fs, bufferSize: FileConstants.SixteenKilobytesBufferSize))
         {
             foreach (var line in merged)
                 await writer.WriteLineAsync(line).ConfigureAwait(true);

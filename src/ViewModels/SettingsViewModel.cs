@@ -9,6 +9,7 @@
  */
 using System.Collections.ObjectModel;
 using System.Windows.Input;
+using GameLauncher.Constants;
 using GameLauncher.Infrastructure;
 using GameLauncher.Models;
 using GameLauncher.Services;
@@ -86,10 +87,10 @@ public sealed class SettingsViewModel : ViewModelBase, IDisposable
 
         // Setting the scale to 1.0 saves through OnUiPropertyChanged when the settings object
         // raises PropertyChanged for UiScale.
-        ResetUiScaleCommand = new RelayCommand(_ => Ui.UiScale = 1.0);
+        ResetUiScaleCommand = new RelayCommand(_ => Ui.UiScale = UiConstants.DefaultUiScale);
         // Goes through the MusicVolume setter, so the value is clamped and the write is skipped if
         // the volume is already 0.035.
-        ResetMusicVolumeCommand = new RelayCommand(_ => MusicVolume = 0.035);
+        ResetMusicVolumeCommand = new RelayCommand(_ => MusicVolume = UiConstants.DefaultMusicVolume);
         SaveCommand = new AsyncRelayCommand(AutoSaveAsync);
         ApplyCommand = new AsyncRelayCommand(AutoSaveAndApplyAspectRatioAsync);
     }
@@ -203,7 +204,7 @@ public sealed class SettingsViewModel : ViewModelBase, IDisposable
         {
             // Clamps to 0..1, so 1.4 becomes 1.0 and -0.2 becomes 0.0. The result is then compared
             // with the service's current volume to skip writes that change nothing.
-            double newVal = Math.Clamp(value, 0.0, 1.0);
+            double newVal = Math.Clamp(value, UiConstants.MinMusicVolume, UiConstants.MaxMusicVolume);
             if (Math.Abs(_music.Volume - newVal) < double.Epsilon)
                 return;
 

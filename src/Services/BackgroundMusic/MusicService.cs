@@ -10,6 +10,7 @@ using System;
 using System.IO;
 using System.Windows.Media;
 using System.Windows.Threading;
+using GameLauncher.Constants;
 
 namespace GameLauncher.Services.BackgroundMusic;
 
@@ -48,7 +49,7 @@ public sealed class MusicService : IMusicService, IDisposable
         _playerDispatcher = Dispatcher.CurrentDispatcher;
 
         _player.MediaEnded += OnMediaEnded;
-        _volume = 0.035;
+        _volume = UiConstants.DefaultMusicVolume;
         _enabled = true;
         _player.Volume = _volume;
         // Runs before anyone can subscribe, so a missing default file just leaves music disabled
@@ -118,7 +119,7 @@ public sealed class MusicService : IMusicService, IDisposable
             {
                 // Out-of-range values are clamped, e.g. 1.5 is stored as 1.0 and -0.2 as 0.0; an
                 // unchanged value causes no update.
-                var clamped = Math.Clamp(value, 0.0, 1.0);
+                var clamped = Math.Clamp(value, UiConstants.MinMusicVolume, UiConstants.MaxMusicVolume);
                 if (Math.Abs(_volume - clamped) < double.Epsilon)
                     return;
 

@@ -9,6 +9,7 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text.Json;
 
+using GameLauncher.Constants;
 using GameLauncher.Models;
 
 using GameLauncher.Services.Helpers;
@@ -45,7 +46,7 @@ namespace GameLauncher.Services.Hashing
                     mode: FileMode.Create,
                     access: FileAccess.Write,
                     share: FileShare.None,
-                    bufferSize: 64 * 1024,
+                    bufferSize: FileConstants.SixtyFourKilobytesBufferSize,
                     options: FileOptions.Asynchronous | FileOptions.WriteThrough))
                 {
                     await JsonSerializer.SerializeAsync(fs, hashes, _jsonOptions).ConfigureAwait(false);

@@ -9,6 +9,7 @@ using System.Buffers;
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
+using GameLauncher.Constants;
 
 namespace GameLauncher.Services.Hashing
 {
@@ -44,10 +45,10 @@ namespace GameLauncher.Services.Hashing
         {
             return fileSize switch
             {
-                < 1_000_000 => 64 * 1024,
-                < 10_000_000 => 256 * 1024,
-                < 100_000_000 => 1024 * 1024,
-                _ => 4 * 1024 * 1024
+                < FileConstants.SmallFileThreshold => FileConstants.SixtyFourKilobytesBufferSize,
+                < FileConstants.MediumFileThreshold => FileConstants.QuarterMegabyteBufferSize,
+                < FileConstants.LargeFileThreshold => FileConstants.OneMegabyteBufferSize,
+                _ => FileConstants.FourMegabyteBufferSize
             };
         }
 

@@ -8,6 +8,7 @@ using System.Buffers;
 using System.Collections.Concurrent;
 using System.Buffers.Binary;
 using System.IO.Hashing;
+using GameLauncher.Constants;
 
 namespace GameLauncher.Services.Hashing
 {
@@ -19,8 +20,7 @@ namespace GameLauncher.Services.Hashing
             // values.
             var hasher = new XxHash64();
 
-            const int BUF = 1024 * 1024;
-            var buffer = ArrayPool<byte>.Shared.Rent(BUF);
+            var buffer = ArrayPool<byte>.Shared.Rent(FileConstants.OneMegabyteBufferSize);
 
             try
             {

@@ -12,6 +12,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using GameLauncher.Constants;
 using GameLauncher.Services.Ui;
 
 namespace GameLauncher.Services.Helpers;
@@ -57,7 +58,7 @@ public static class AspectRatioScriptSync
 
         switch (aspectRatio.Value)
         {
-            case 0:
+            case IniConstants.StandardAspectRatio:
                 if (Directory.Exists(backupDir))
                 {
                     // Restoring overwrites matching files in BASES. Files present only in BASES
@@ -76,7 +77,7 @@ public static class AspectRatioScriptSync
                 // case there is no way back, and false is returned.
                 return !basesAlreadyMatchWidescreen;
 
-            case 1:
+            case IniConstants.WidescreenAspectRatio:
                 if (!Directory.Exists(widescreenDir))
                 {
                     log.LogError($"Unable to apply 16:9 BASES scripts because WSFix was not found: {widescreenDir}");
@@ -141,17 +142,17 @@ public static class AspectRatioScriptSync
                 FileMode.Open,
                 FileAccess.Read,
                 FileShare.Read,
-                bufferSize: 16 * 1024,
+                bufferSize: FileConstants.SixteenKilobytesBufferSize,
                 options: FileOptions.Asynchronous | FileOptions.SequentialScan);
             await using var target = new FileStream(
                 targetFile,
                 FileMode.Create,
                 FileAccess.Write,
                 FileShare.None,
-                bufferSize: 16 * 1024,
+                bufferSize: FileConstants.SixteenKilobytesBufferSize,
                 options: FileOptions.Asynchronous | FileOptions.SequentialScan);
 
-            await source.CopyToAsync(target, 64 * 1024, ct).ConfigureAwait(false);
+            await source.CopyToAsync(target, FileConstants.SixtyFourKilobytesBufferSize, ct).ConfigureAwait(false);
         }
     }
 
@@ -194,7 +195,7 @@ public static class AspectRatioScriptSync
     /// </summary>
     private static async Task<bool> FilesAreEqualAsync(string leftPath, string rightPath, CancellationToken ct)
     {
-        const int bufferSize = 16 * 1024;
+        const int bufferSize = FileConstants.SixteenKilobytesBufferSize;
 
         await using var left = new FileStream(
             leftPath,

@@ -17,6 +17,7 @@ using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Channels;
+using GameLauncher.Constants;
 using GameLauncher.Services.Hashing;
 using GameLauncher.Models;
 
@@ -46,7 +47,7 @@ public class HttpUpdateSource : IUpdateSource, IDisposable
         var handler = new SocketsHttpHandler
         {
             AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate | DecompressionMethods.Brotli,
-            PooledConnectionLifetime = TimeSpan.FromMinutes(5),
+            PooledConnectionLifetime = TimeSpan.FromMinutes(NetworkConstants.PooledConnectionLifetimeMinutes),
             UseCookies = false,
             EnableMultipleHttp2Connections = true,
         };

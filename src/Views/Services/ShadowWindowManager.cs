@@ -9,6 +9,7 @@
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Threading;
+using GameLauncher.Constants;
 
 namespace GameLauncher.Views.Services;
 
@@ -175,7 +176,7 @@ public sealed class ShadowWindowManager : IDisposable
             displayHeight
         );
 
-        _shadow.UpdateGeometry(rect, inflate: 8, cornerRadius: 8);
+        _shadow.UpdateGeometry(rect, inflate: UiConstants.ShadowInflateSize, cornerRadius: UiConstants.ShadowCornerRadius);
 
         // 確保陰影視窗可見（但不強制重新顯示，避免干擾）
         if (!_shadow.IsVisible) _shadow.Show();

@@ -7,11 +7,12 @@ using System;
 
 namespace GameLauncher.Services.Ui.Settings;
 
+using GameLauncher.Constants;
 using GameLauncher.ViewModels;
 
 public class UiSettings : ViewModelBase, IUiSettings
 {
-    private double _uiScale = 1.0;
+    private double _uiScale = UiConstants.DefaultUiScale;
 
     public UiSettings()
     {

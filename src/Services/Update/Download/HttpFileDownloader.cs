@@ -15,6 +15,7 @@ using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using GameLauncher.Constants;
 using GameLauncher.Services.Helpers;
 using GameLauncher.Services.Ui;
 
@@ -32,15 +33,15 @@ public class HttpFileDownloader : IFileDownloader, IDisposable
         var handler = new SocketsHttpHandler
         {
             AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate | DecompressionMethods.Brotli,
-            MaxConnectionsPerServer = 16,
-            PooledConnectionLifetime = TimeSpan.FromMinutes(5),
-            PooledConnectionIdleTimeout = TimeSpan.FromMinutes(2),
+            MaxConnectionsPerServer = NetworkConstants.MaxConnectionsPerServer,
+            PooledConnectionLifetime = TimeSpan.FromMinutes(NetworkConstants.PooledConnectionLifetimeMinutes),
+            PooledConnectionIdleTimeout = TimeSpan.FromMinutes(NetworkConstants.PooledConnectionIdleTimeoutMinutes),
             UseCookies = false,
             EnableMultipleHttp2Connections = true
         };
         _http = new HttpClient(handler, disposeHandler: true)
         {
-            Timeout = TimeSpan.FromMinutes(5)
+            Timeout = TimeSpan.FromMinutes(NetworkConstants.HttpTimeoutMinutes)
         };
         // These headers are attached to every request sent through this client, including the HEAD
         // reachability check.
@@ -99,16 +100,16 @@ public class HttpFileDownloader : IFileDownloader, IDisposable
     private static int GetBufferSize(long? contentLength)
     {
         if (!contentLength.HasValue)
-            return 1024 * 1024;
+            return FileConstants.OneMegabyteBufferSize;
 
         long size = contentLength.Value;
         return size switch
         {
-            < 512 * 1024 => 64 * 1024,
-            < 5 * 1024 * 1024 => 256 * 1024,
+            < 512 * 1024 => FileConstants.SixtyFourKilobytesBufferSize,
+            < 5 * 1024 * 1024 => FileConstants.QuarterMegabyteBufferSize,
             < 50 * 1024 * 1024 => 512 * 1024,
-            < 500 * 1024 * 1024 => 1024 * 1024,
-            _ => 4 * 1024 * 1024
+            < 500 * 1024 * 1024 => FileConstants.OneMegabyteBufferSize,
+            _ => FileConstants.FourMegabyteBufferSize
         };
     }
 
@@ -246,7 +247,7 @@ public class HttpFileDownloader : IFileDownloader, IDisposable
         int retryCount = 0;
         Exception? lastException = null;
 
-        while (retryCount <= 3)
+        while (retryCount <= NetworkConstants.MaxRetries)
         {
             try
             {
@@ -258,7 +259,7 @@ public class HttpFileDownloader : IFileDownloader, IDisposable
                 _log.Debug($"[Thread {threadId}] Completed download: {Path.GetFileName(tempPath)}");
                 return;
             }
-            catch (Exception ex) when (retryCount < 3 && IsRetryableException(ex))
+            catch (Exception ex) when (retryCount < NetworkConstants.MaxRetries && IsRetryableException(ex))
             {
                 // The filter above only catches while retryCount < 3. A failure on the fourth
                 // attempt, or any non-retryable failure, propagates unchanged.
@@ -326,7 +327,7 @@ public class HttpFileDownloader : IFileDownloader, IDisposable
     /// </summary>
     public async Task DownloadBatchAsync(IEnumerable<(Uri baseUri, string relativePath, string tempPath, IProgress<long>? progress)> downloads, CancellationToken ct = default)
     {
-        using var semaphore = new SemaphoreSlim(6, 6);
+        using var semaphore = new SemaphoreSlim(NetworkConstants.MaxConcurrentDownloads, NetworkConstants.MaxConcurrentDownloads);
         
         var tasks = downloads.Select(async d =>
         {

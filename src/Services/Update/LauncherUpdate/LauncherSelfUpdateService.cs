@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Text.Json;
+using GameLauncher.Constants;
 using GameLauncher.Models;
 using GameLauncher.Services.Hashing;
 using GameLauncher.Services.Ui;
@@ -241,7 +242,7 @@ namespace GameLauncher.Services.Update.LauncherUpdate
             {
                 Parallel.ForEach(targetFiles, targetFile =>
                 {
-                    var originalFile = targetFile.Substring(0, targetFile.Length - 7);
+                    var originalFile = targetFile.Substring(0, targetFile.Length - FileConstants.TargetFileExtension.Length);
                     if (!updateFilesSet.Contains(originalFile))
                     {
                         orphanedFiles.Add(targetFile);
