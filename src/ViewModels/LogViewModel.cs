@@ -171,8 +171,9 @@ public class LogViewModel : ViewModelBase
             return;
         }
 
-        // Takes the newest entry the filtered view shows, or null when it shows none.
-        SelectedLog = LogsView.Cast<LogEntry>().LastOrDefault();
+        // Takes the newest entry the filtered view shows, or null when it shows none. The log is
+        // searched from its end with the view's own filter, so each new entry costs no full pass.
+        SelectedLog = _logs.Entries.LastOrDefault(LogFilter);
     }
 
     /// <summary>
