@@ -56,8 +56,9 @@ public sealed class MpidBackupService : IMpidBackupService
 
             // The configured folder, with environment variables expanded as for backups, seeds the
             // dialog only when it exists; otherwise the dialog opens at its own default location.
-            if (!string.IsNullOrWhiteSpace(targetDirectory) && Directory.Exists(Environment.ExpandEnvironmentVariables(targetDirectory)))
-                dialog.InitialDirectory = Path.GetFullPath(Environment.ExpandEnvironmentVariables(targetDirectory));
+            var expandedDirectory = string.IsNullOrWhiteSpace(targetDirectory) ? null : Environment.ExpandEnvironmentVariables(targetDirectory);
+            if (Directory.Exists(expandedDirectory))
+                dialog.InitialDirectory = Path.GetFullPath(expandedDirectory);
 
             // Cancelling the dialog returns false and leaves the accounts file untouched.
             if (dialog.ShowDialog() != true)
